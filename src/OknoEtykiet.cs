@@ -316,7 +316,7 @@ namespace TrenerUstawki
         /// </summary>
         private static string TenPlik { get { return System.Reflection.Assembly.GetExecutingAssembly().Location; } }
         private static string SkrotPulpit { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Trener Ustawki.lnk"); } }
-        private static string SkrotAutostart { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "Trener Ustawki.lnk"); } }
+        internal static string SkrotAutostart { get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "Trener Ustawki.lnk"); } }
 
         /// <summary>
         /// True when the running exe is outside the program folder. Paths are made full, have
