@@ -218,7 +218,8 @@ namespace TrenerUstawki
             lock (_blok) if (s == null) s = _stan;
             if (s == null || !s.WUstawce || !s.Zakonczona || s.Miejsce <= 0 || s.StartGry == null || s.StartGry == _zapisanaGra) return;
             _zapisanaGra = s.StartGry;
-            // TODO: zapis do Historii (Ustawienia.cs)
+            Historia.Zapisz(new WpisHistorii { Tryb = s.Duo ? "duo" : "solo", Bohater = s.Bohater ?? "", Miejsce = s.Miejsce, Tury = s.Tura,
+                Plemie = s.GlownePlemie ?? "", Id = Path.GetFileName(_plik) + " " + s.StartGry });
         }
 
         /// <summary>Name and code of the deck the game was started with, from Decks.log next to Power.log.</summary>

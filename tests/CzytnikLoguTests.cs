@@ -93,6 +93,9 @@ namespace TrenerUstawki.Testy
                 s = Czekaj(c, ref w, x => x.Zakonczona);
                 Assert.Equal(4, s.Miejsce);
                 Assert.True(s.KoniecNaEkranie);
+                var h = Historia.Wczytaj().Single();
+                Assert.Equal(4, h.Miejsce);
+                Assert.Equal("Bohater Alfa", h.Bohater);
             }
             finally { c.Stop(); }
         }
