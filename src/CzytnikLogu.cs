@@ -132,8 +132,9 @@ namespace TrenerUstawki
                     if (nowe)
                     {
                         var s = _g != null ? _g.Stan() : new StanGry();
+                        // Saved before it is handed on, so whoever sees the end finds it in the history.
+                        KoniecGry(s);
                         lock (_blok) { _stan = s; _wersjaStanu++; }
-                        KoniecGry();
                     }
                 }
                 catch (Exception e) { Pliki.Loguj("CzytnikLogu: " + e.Message); }
@@ -211,12 +212,11 @@ namespace TrenerUstawki
             else _g.Linia(stempel, tresc);
         }
 
-        private void KoniecGry(StanGry s = null)
+        private void KoniecGry(StanGry s)
         {
             // Both history writers drop a game they already have.
             HistoriaStandard.Zapisz(_plik, _standard);
-            lock (_blok) if (s == null) s = _stan;
-            if (s == null || !s.WUstawce || !s.Zakonczona || s.Miejsce <= 0 || s.StartGry == null || s.StartGry == _zapisanaGra) return;
+            if ( !s.WUstawce || !s.Zakonczona || s.Miejsce <= 0 || s.StartGry == null || s.StartGry == _zapisanaGra) return;
             _zapisanaGra = s.StartGry;
             Historia.Zapisz(new WpisHistorii { Tryb = s.Duo ? "duo" : "solo", Bohater = s.Bohater ?? "", Miejsce = s.Miejsce, Tury = s.Tura,
                 Plemie = s.GlownePlemie ?? "", Id = Path.GetFileName(_plik) + " " + s.StartGry });
