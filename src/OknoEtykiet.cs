@@ -453,7 +453,7 @@ namespace TrenerUstawki
         /// Uses the WScript.Shell COM object through late binding to write a .lnk; failures are
         /// only logged so installation continues without that shortcut.
         /// </summary>
-        private static void UtworzSkrot(string sciezka, string argumenty)
+        internal static void UtworzSkrot(string sciezka, string argumenty)
         {
             try
             {

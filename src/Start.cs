@@ -1,6 +1,6 @@
 /*
- * Entry point. A second copy only signals the running one to open its menu and ends; a copy
- * started outside the program folder goes through the installer first. Crashes are kept for the
+ * Entry point. A copy started outside the program folder goes through the installer first; then a
+ * second copy only signals the running one to open its menu and ends. Crashes are kept for the
  * error report offered at the next start.
  */
 using System;
@@ -15,9 +15,9 @@ namespace TrenerUstawki
         [STAThread]
         public static void Main(string[] args)
         {
+            if (Instalator.PotrzebnaInstalacja() && Instalator.Zainstaluj()) return;
             EventWaitHandle sygnal;
             if (EventWaitHandle.TryOpenExisting(OknoTrenera.NazwaSygnalu, out sygnal)) { sygnal.Set(); return; }
-            if (Instalator.PotrzebnaInstalacja() && Instalator.Zainstaluj()) return;
             bool autostart = args.Contains("/autostart"), zaktualizowano = args.Contains("/zaktualizowano");
             AppDomain.CurrentDomain.UnhandledException += (s, e) => RaportyBledow.Zapisz(e.ExceptionObject as Exception, "watek");
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };

@@ -367,40 +367,21 @@ namespace TrenerUstawki
     }
 
     /// <summary>
-    /// Start with Windows through the user's Run registry key. The installer's Startup-folder
-    /// shortcut also counts as on, and turning off removes both.
+    /// Start with Windows through the Startup-folder shortcut (Instalator.SkrotAutostart), the
+    /// one that the installer writes and the uninstaller removes.
     /// </summary>
     public static class Autostart
     {
-        private const string Klucz = @"Software\Microsoft\Windows\CurrentVersion\Run", Nazwa = "TrenerUstawki";
-
-        /// <summary>False when it cannot be read.</summary>
         public static bool Wlaczony
         {
-            get
-            {
-                try
-                {
-                    using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Klucz))
-                        if (k != null && k.GetValue(Nazwa) != null) return true;
-                    return File.Exists(Instalator.SkrotAutostart);
-                }
-                catch (Exception) { return false; }
-            }
+            get { try { return File.Exists(Instalator.SkrotAutostart); } catch (Exception) { return false; } }
         }
 
-        /// <summary>Throws when the key cannot be written (the menu switch logs it).</summary>
+        /// <summary>Throws when the shortcut cannot be deleted (the menu switch logs it).</summary>
         public static void Ustaw(bool wlacz)
         {
-            using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Klucz))
-            {
-                if (wlacz) k.SetValue(Nazwa, "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\" /autostart");
-                else
-                {
-                    k.DeleteValue(Nazwa, false);
-                    if (File.Exists(Instalator.SkrotAutostart)) File.Delete(Instalator.SkrotAutostart);
-                }
-            }
+            if (wlacz) Instalator.UtworzSkrot(Instalator.SkrotAutostart, "/autostart");
+            else if (File.Exists(Instalator.SkrotAutostart)) File.Delete(Instalator.SkrotAutostart);
         }
     }
 
