@@ -84,6 +84,7 @@ namespace TrenerUstawki
         private string _plik;
         private long _pozycja;
         private string _recznaNazwa, _recznyKod;
+        private bool _bazaKart;
         private string _zapisanaGra;
 
         public void Start()
@@ -124,9 +125,10 @@ namespace TrenerUstawki
                     if ((DateTime.Now - szukano).TotalSeconds >= 5) { szukano = DateTime.Now; Znajdz(); }
                     bool nowe = false;
                     while (_plik != null && !_stop && Czytaj()) nowe = true;
-                    if (nowe || _recznaNazwa != RecznaTaliaNazwa || _recznyKod != RecznaTaliaKod)
+                    bool baza = BazaKart.MamDane;
+                    if (nowe || _recznaNazwa != RecznaTaliaNazwa || _recznyKod != RecznaTaliaKod || _bazaKart != baza)
                     {
-                        _recznaNazwa = RecznaTaliaNazwa; _recznyKod = RecznaTaliaKod;
+                        _recznaNazwa = RecznaTaliaNazwa; _recznyKod = RecznaTaliaKod; _bazaKart = baza;
                         if (_std != null) _standard = _std.Stan(_recznaNazwa, _recznyKod);
                     }
                     if (nowe)

@@ -164,7 +164,7 @@ namespace TrenerUstawki
     /// <summary>
     /// Card database for the Standard parts, in the interface language. Loaded on first use from
     /// the cached file; a missing file or one older than 24 hours is downloaded in the background.
-    /// The check runs at most every 30 minutes, so lookups stay cheap.
+    /// The check runs at most every 30 minutes, so lookups stay cheap; a language switch checks at once.
     /// </summary>
     public static class BazaKart
     {
@@ -175,6 +175,7 @@ namespace TrenerUstawki
         static Dictionary<int, KartaBazy> _poDbf;
         static volatile bool _pobieranie;
         static DateTime _sprawdzone = DateTime.MinValue;
+        static string _jezyk;   // language of the last check
 
         static string Jezyk { get { return J.EN ? "enUS" : "plPL"; } }
         static string Plik { get { return Path.Combine(Pliki.Folder, "baza_kart_" + Jezyk + ".json"); } }
@@ -198,13 +199,15 @@ namespace TrenerUstawki
 
         static void Sprawdz()
         {
+            string plik = Plik, jezyk = Jezyk;
+            bool zmiana;
             lock (Blokada)
             {
-                if (_pobieranie || (DateTime.Now - _sprawdzone).TotalMinutes < 30) return;
-                _sprawdzone = DateTime.Now;
+                zmiana = jezyk != _jezyk;
+                if (_pobieranie || (!zmiana && (DateTime.Now - _sprawdzone).TotalMinutes < 30)) return;
+                _sprawdzone = DateTime.Now; _jezyk = jezyk;
             }
-            string plik = Plik, jezyk = Jezyk;
-            if (_poId == null && File.Exists(plik))
+            if ((_poId == null || zmiana) && File.Exists(plik))
             {
                 try { Wczytaj(File.ReadAllText(plik, Encoding.UTF8)); }
                 catch (Exception ex) { Pliki.Loguj("BazaKart (plik): " + ex.Message); }

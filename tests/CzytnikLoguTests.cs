@@ -9,7 +9,7 @@ namespace TrenerUstawki.Testy
 {
     public class CzytnikLoguTests
     {
-        public CzytnikLoguTests() { Pliki.Folder = Wspolne.NowyFolder(); }
+        public CzytnikLoguTests() { Pliki.Folder = Wspolne.NowyFolder(); Wspolne.KartyStandardu(); }
 
         static string Dane(string plik)
         {

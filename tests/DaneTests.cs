@@ -9,14 +9,6 @@ namespace TrenerUstawki.Testy
 {
     public class DaneTests
     {
-        // stubs/dane w repozytorium (dane stand-in serwera)
-        static string Stuby()
-        {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "dane"))) return Path.Combine(d.FullName, "stubs", "dane");
-            throw new DirectoryNotFoundException("stubs/dane");
-        }
-
         public DaneTests() { Pliki.Folder = Wspolne.NowyFolder(); J.Ustaw(false); }
 
         static StanGry Stan(string[] plemiona, params string[] moje)
@@ -29,7 +21,7 @@ namespace TrenerUstawki.Testy
 
         static void ZaladujBuildy()
         {
-            File.Copy(Path.Combine(Stuby(), "hearthstone/data/battlegrounds-strategies/bgs-comps-strategies.gz.json"), Path.Combine(Pliki.Folder, "buildy.json"), true);
+            File.Copy(Path.Combine(Wspolne.Stuby(), "hearthstone/data/battlegrounds-strategies/bgs-comps-strategies.gz.json"), Path.Combine(Pliki.Folder, "buildy.json"), true);
             Buildy.Odswiez();
             Assert.True(Buildy.MamDane);
         }
@@ -83,6 +75,21 @@ namespace TrenerUstawki.Testy
         }
 
         [Fact]
+        public void BazaKartPrzechodziNaJezykZUstawien()
+        {
+            Wspolne.KartyStandardu();
+            try
+            {
+                Assert.Equal("Iskra Atrapa", BazaKart.PoId("STB_001").Nazwa);
+                J.Ustaw(true);
+                Assert.Equal("Stub Spark", BazaKart.PoId("STB_001").Nazwa);
+                J.Ustaw(false);
+                Assert.Equal("Iskra Atrapa", BazaKart.PoDbf(9101).Nazwa);
+            }
+            finally { J.Ustaw(false); }
+        }
+
+        [Fact]
         public void KodTaliiZWklejonegoTekstu()
         {
             const string tekst = "### Moja talia\r\n# Klasa: Mag\r\n#\r\nAAECAalGAo1HjkcCj0eQRwGRRwM=\r\n#\r\n# Skopiuj do schowka.";
@@ -110,8 +117,8 @@ namespace TrenerUstawki.Testy
         [Fact]
         public void StatystykiBohaterowZPlikowSoloIDuo()
         {
-            File.Copy(Path.Combine(Stuby(), "api/bgs/hero-stats/mmr-100/past-seven/overview-from-hourly.gz.json"), Path.Combine(Pliki.Folder, "bohaterowie.json"));
-            File.Copy(Path.Combine(Stuby(), "api/bgs/duos/hero-stats/mmr-100/past-seven/overview-from-hourly.gz.json"), Path.Combine(Pliki.Folder, "bohaterowie_duo.json"));
+            File.Copy(Path.Combine(Wspolne.Stuby(), "api/bgs/hero-stats/mmr-100/past-seven/overview-from-hourly.gz.json"), Path.Combine(Pliki.Folder, "bohaterowie.json"));
+            File.Copy(Path.Combine(Wspolne.Stuby(), "api/bgs/duos/hero-stats/mmr-100/past-seven/overview-from-hourly.gz.json"), Path.Combine(Pliki.Folder, "bohaterowie_duo.json"));
             try
             {
                 Bohaterowie.TrybDuo = false;

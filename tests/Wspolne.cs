@@ -14,5 +14,20 @@ namespace TrenerUstawki.Testy
             Directory.CreateDirectory(f);
             return f;
         }
+
+        /// <summary>stubs/dane in the repository: the stand-in server's data.</summary>
+        public static string Stuby()
+        {
+            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "dane"))) return Path.Combine(d.FullName, "stubs", "dane");
+            throw new DirectoryNotFoundException("stubs/dane");
+        }
+
+        /// <summary>Fresh card files in both languages, so BazaKart downloads nothing.</summary>
+        public static void KartyStandardu()
+        {
+            foreach (var j in new[] { "plPL", "enUS" })
+                File.WriteAllText(Path.Combine(Pliki.Folder, "baza_kart_" + j + ".json"), File.ReadAllText(Path.Combine(Stuby(), "hearthstone/jsoncards/cards_" + j + ".gz.json")));
+        }
     }
 }
