@@ -218,7 +218,7 @@ namespace TrenerUstawki
         {
             // Both history writers drop a game they already have.
             HistoriaStandard.Zapisz(_plik, _standard);
-            if ( !s.WUstawce || !s.Zakonczona || s.Miejsce <= 0 || s.StartGry == null || s.StartGry == _zapisanaGra) return;
+            if (!s.WUstawce || !s.Zakonczona || s.Miejsce <= 0 || s.StartGry == null || s.StartGry == _zapisanaGra) return;
             _zapisanaGra = s.StartGry;
             Historia.Zapisz(new WpisHistorii { Tryb = s.Duo ? "duo" : "solo", Bohater = s.Bohater ?? "", Miejsce = s.Miejsce, Tury = s.Tura,
                 Plemie = s.GlownePlemie ?? "", Id = Path.GetFileName(_plik) + " " + s.StartGry });
