@@ -159,9 +159,10 @@ namespace TrenerUstawki
             // Raising MaxJsonLength lets a large feed deserialize instead of hitting the
             // serializer's default length limit.
             var js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 100 };
-            // A top-level value that is not a JSON array leaves the current list untouched.
+            // A top-level value that is not a JSON array leaves the current list untouched and
+            // throws, so a download of it is logged and not written to the cache.
             var lista = js.DeserializeObject(json) as object[];
-            if (lista == null) return;
+            if (lista == null) throw new FormatException("buildy: to nie lista");
             var wynik = new List<Build>();
             foreach (object rz in lista)
             {

@@ -73,7 +73,7 @@ namespace TrenerUstawki
                     File.AppendAllText(Plik, linia + "\r\n", Encoding.UTF8);
                     _cache = null;
                 }
-                catch (Exception ex) { Pliki.Loguj("HistoriaStandard: " + ex.Message); }
+                catch (Exception ex) { _zapisane.Remove(id); Pliki.Loguj("HistoriaStandard: " + ex.Message); }
             }
         }
 
@@ -114,10 +114,10 @@ namespace TrenerUstawki
                             Start = p.Length > 10 && p[10].Length > 0 ? p[10].Split(',') : new string[0] });
                     }
                 }
+                _cache = l;
             }
             catch (Exception ex) { Pliki.Loguj("HistoriaStandard wczytanie: " + ex.Message); }
-            // If reading throws, whatever was parsed so far is still cached and returned.
-            _cache = l;
+            // If reading throws, whatever was parsed so far is returned but not cached.
             return l;
         }
 

@@ -229,8 +229,8 @@ namespace TrenerUstawki
         /// </summary>
         private static string Plik { get { return System.IO.Path.Combine(Pliki.Folder, "funkcje.txt"); } }
         /// <summary>
-        /// Null until the first On or Ustaw call, and loaded once after that; keys compare
-        /// case-insensitively.
+        /// Null until the first On or Ustaw call reads the file, and loaded once after that; keys
+        /// compare case-insensitively.
         /// </summary>
         private static Dictionary<string, bool> _stan;
         // Klucz, opis po polsku, opis po angielsku, grupa.
@@ -252,22 +252,24 @@ namespace TrenerUstawki
             new[] {"animacja",     "Animacja trybu na start gry",       "Mode animation at game start", "W"},
         };
         /// <summary>
-        /// A key absent from the file counts as on, so new features start enabled; only a stored
-        /// false turns one off.
+        /// A key absent from the file, or a file that could not be read, counts as on, so new
+        /// features start enabled; only a stored false turns one off.
         /// </summary>
         public static bool On(string klucz)
         {
             Wczytaj();
             bool v;
-            return !_stan.TryGetValue(klucz, out v) || v;
+            return _stan == null || !_stan.TryGetValue(klucz, out v) || v;
         }
         /// <summary>
         /// Updates memory first, then rewrites every known key as key=1 or key=0; a write failure
-        /// is only logged, so the change still holds until the program exits.
+        /// is only logged, so the change still holds until the program exits. While the file
+        /// cannot be read nothing changes, so a save never erases the keys stored in it.
         /// </summary>
         public static void Ustaw(string klucz, bool v)
         {
             Wczytaj();
+            if (_stan == null) return;
             _stan[klucz] = v;
             try
             {
@@ -278,8 +280,7 @@ namespace TrenerUstawki
             catch (Exception e) { Pliki.Loguj("Funkcje zapis: " + e.Message); }
         }
         /// <summary>
-        /// The dictionary is assigned before reading, so a read error leaves whatever lines were
-        /// parsed so far and never retries.
+        /// A read error leaves the dictionary null, so the next call reads the file again.
         /// </summary>
         private static void Wczytaj()
         {
@@ -296,7 +297,7 @@ namespace TrenerUstawki
                         if (r > 0) _stan[l.Substring(0, r).Trim()] = l.Substring(r + 1).Trim() != "0";
                     }
             }
-            catch (Exception e) { Pliki.Loguj("Funkcje: " + e.Message); }
+            catch (Exception e) { _stan = null; Pliki.Loguj("Funkcje: " + e.Message); }
         }
     }
 

@@ -91,6 +91,8 @@ namespace TrenerUstawki
         private volatile string _podpowiedzUstawienia;
         private volatile int[] _celUstawienia;
         private volatile string _ustawienieDla;
+        // Guards the placement key and the three hint fields above against the search thread.
+        private readonly object _blokUstawienia = new object();
         private Window _oknoPostepu;
         private TextBlock _tekstPostepu;
         private ProgressBar _pasekPostepu;

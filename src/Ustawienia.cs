@@ -257,7 +257,7 @@ namespace TrenerUstawki
 
         private static string Czysc(string t) { return t.Replace(";", ",").Replace("\r", " ").Replace("\n", " "); }
 
-        /// <summary>All saved games, oldest first; bad lines are skipped. Cached until the file changes.</summary>
+        /// <summary>All saved games, oldest first; bad lines are skipped. Cached until the file changes; a failed read is not.</summary>
         public static List<WpisHistorii> Wczytaj()
         {
             lock (_blokada)
@@ -278,9 +278,9 @@ namespace TrenerUstawki
                             int.TryParse(p[4], out t); int.TryParse(p[6], out r);
                             l.Add(new WpisHistorii { Data = d, Tryb = p[1], Bohater = p[2], Miejsce = m, Tury = t, Plemie = p[5], Mmr = r, Id = p[7] });
                         }
+                    _cache = l; _cachePlik = plik; _cacheCzas = czas;
                 }
                 catch (Exception e) { Pliki.Loguj("Historia wczytanie: " + e.Message); }
-                _cache = l; _cachePlik = plik; _cacheCzas = czas;
                 return l;
             }
         }

@@ -200,7 +200,9 @@ public partial class OknoTrenera : Window
             string id = b.Id;
             string opis = b.TrudnoscPl + J.T("  ·  masz ", "  ·  you have ") + h.Mam + "/" + h.Wszystkich + J.T(" kluczowych", " core")
                 + (h.Rywale > 0 ? J.T("  ·  zbiera też rywali: ", "  ·  also collected by: ") + h.Rywale : "");
-            Wiersz q = new Wiersz("L|" + id + "|" + h.Mam, Bialy, false);
+            // The text holds the whole description, so a change in owned or rival counts
+            // rebuilds the tile.
+            Wiersz q = new Wiersz("L|" + id + "|" + opis, Bialy, false);
             bool dobry = h.Mam >= 2;
             q.Element = () => Kafelki.Build(b.Ocena, b.Nazwa, opis, dobry);
             q.Klik = () => { _wybranyBuild = id; _graWyboru = _stan.StartGry; };
@@ -330,12 +332,15 @@ public partial class OknoTrenera : Window
         string klucz = _kluczPrzed;
         if (klucz != _kluczUstawienia)
         {
-            _kluczUstawienia = klucz;
-            // Old results are cleared before the new search starts, so an outdated hint disappears
-            // at once.
-            _podpowiedzUstawienia = null;
-            _celUstawienia = null;
-            _ustawienieDla = null;
+            lock (_blokUstawienia)
+            {
+                _kluczUstawienia = klucz;
+                // Old results are cleared before the new search starts, so an outdated hint
+                // disappears at once.
+                _podpowiedzUstawienia = null;
+                _celUstawienia = null;
+                _ustawienieDla = null;
+            }
             // The thread gets copies with our minions sorted by position, so its renumbering and
             // swaps never touch the live snapshot.
             MigawkaWalki kopia = new MigawkaWalki
@@ -376,26 +381,31 @@ public partial class OknoTrenera : Window
                         double wynik = Symulator.Licz(m, 800)[0];
                         Zamien(m, i, j);
                         // Each candidate swap is undone right after it is simulated. For example,
-                        // with lepszy at 0.40, a swap scoring 0.41 is rejected and one scoring
-                        // 0.43 is kept.
-                        if (wynik > lepszy + 0.02) { lepszy = wynik; bi = i; bj = j; }
+                        // with najlepszy at 0.40, a swap scoring 0.41 is rejected, one scoring
+                        // 0.43 is kept, and a later one scoring 0.44 replaces it.
+                        if (wynik > najlepszy + 0.02 && wynik > lepszy) { lepszy = wynik; bi = i; bj = j; }
                     }
                 }
                 if (bi < 0) break;
                 Zamien(m, bi, bj);
                 najlepszy = lepszy;
             }
-            if (klucz != _kluczUstawienia) return;
-            // A hint appears only when the total gain is at least 0.05. Going from 0.42 to 0.49
-            // shows "+7".
-            if (najlepszy - start >= 0.05)
+            // The key check and the writes hold the lock, so a newer board cannot clear the
+            // fields between them and then get this board's hint.
+            lock (_blokUstawienia)
             {
-                // Target positions follow the copy's list order, which is our minions sorted by
-                // their original position.
-                _celUstawienia = m.Nasi.Select(x => x.Pozycja).ToArray();
-                _ustawienieDla = klucz;
-                _podpowiedzUstawienia = J.T("Lepsze ustawienie: +", "Better placement: +") + Math.Round((najlepszy - start) * 100)
-                    + J.T(" pkt % wygranej. Ustaw stronników według numerów na planszy: 1 = pierwszy od lewej.", " pts win chance. Order your minions by the numbers on your board: 1 = leftmost.");
+                if (klucz != _kluczUstawienia) return;
+                // A hint appears only when the total gain is at least 0.05. Going from 0.42 to
+                // 0.49 shows "+7".
+                if (najlepszy - start >= 0.05)
+                {
+                    // Target positions follow the copy's list order, which is our minions sorted
+                    // by their original position.
+                    _celUstawienia = m.Nasi.Select(x => x.Pozycja).ToArray();
+                    _ustawienieDla = klucz;
+                    _podpowiedzUstawienia = J.T("Lepsze ustawienie: +", "Better placement: +") + Math.Round((najlepszy - start) * 100)
+                        + J.T(" pkt % wygranej. Ustaw stronników według numerów na planszy: 1 = pierwszy od lewej.", " pts win chance. Order your minions by the numbers on your board: 1 = leftmost.");
+                }
             }
         }
         catch (Exception ex)
