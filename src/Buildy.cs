@@ -151,7 +151,7 @@ namespace TrenerUstawki
         private static string S(Dictionary<string, object> d, string k)
         {
             object v;
-            return (d != null && d.TryGetValue(k, out v) && v != null) ? v.ToString() : null;
+            return d != null && d.TryGetValue(k, out v) && v != null ? v.ToString() : null;
         }
 
         private static void Wczytaj(string json)

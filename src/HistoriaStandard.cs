@@ -54,10 +54,10 @@ namespace TrenerUstawki
                     // Drugi filtr — wczytaj plik i sprawdź czy identyczny wpis żyje
                     if (File.Exists(Plik))
                     {
-                        string slownik = File.ReadAllText(Plik, Encoding.UTF8);
+                        string zawartosc = File.ReadAllText(Plik, Encoding.UTF8);
                         // Column 9 stores the id after Czysc, so the search applies the same
                         // cleaning; it matches anywhere in the file text, not only in that column.
-                        if (slownik.Contains(Czysc(id))) return;
+                        if (zawartosc.Contains(Czysc(id))) return;
                     }
                     // Column order: 0 save time (not game time), 1 mode, 2 format, 3 own class, 4
                     // rival class, 5 deck, 6 result, 7 first player flag, 8 turns, 9 id, 10
@@ -103,14 +103,14 @@ namespace TrenerUstawki
                         if (p.Length < 9) continue;
                         DateTime d;
                         if (!DateTime.TryParseExact(p[0], "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) continue;
-                        // A turn count that fails to parse leaves tu at 0.
-                        int tu; int.TryParse(p[8], out tu);
+                        // A turn count that fails to parse leaves tury at 0.
+                        int tury; int.TryParse(p[8], out tury);
                         // The id in field 9 is not loaded; Start is filled only when field 10
                         // exists and is non-empty.
                         l.Add(new GraStandard
                         {
                             Data = d, Tryb = p[1], Format = p[2], MojaKlasa = p[3], KlasaRywala = p[4],
-                            Talia = p[5], Wynik = p[6], Pierwszy = p[7] == "1", Tury = tu,
+                            Talia = p[5], Wynik = p[6], Pierwszy = p[7] == "1", Tury = tury,
                             Start = p.Length > 10 && p[10].Length > 0 ? p[10].Split(',') : new string[0] });
                     }
                 }

@@ -132,8 +132,7 @@ namespace TrenerUstawki
             // Stamped before the thread starts so the staleness check fails for callers in the
             // meantime; Pobierz overwrites it on success or failure.
             _kiedy[fmt] = DateTime.Now;
-            var w = new Thread(() => Pobierz(fmt)) { IsBackground = true };
-            w.Start();
+            new Thread(() => Pobierz(fmt)) { IsBackground = true }.Start();
           }
         }
         // The cached list is returned even while a refresh runs; null means nothing has arrived
@@ -151,7 +150,7 @@ namespace TrenerUstawki
     {
       if (o == null) return 0;
       if (o is int) return (int)o;
-      if (o is decimal) return (double)((decimal)o);
+      if (o is decimal) return (double)(decimal)o;
       if (o is double) return (double)o;
       double v; double.TryParse(o.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
       return v;
@@ -378,7 +377,7 @@ namespace TrenerUstawki
       if (!przestarzale || (DateTime.Now - _ostatniePobranie).TotalMinutes < 30) return;
       _pobieranie = true;
       _ostatniePobranie = DateTime.Now;
-      var w = new Thread(() =>
+      new Thread(() =>
       {
         try
         {
@@ -394,8 +393,7 @@ namespace TrenerUstawki
         }
         catch (Exception e) { Pliki.Loguj("Oceny (pobieranie): " + e.Message); }
         finally { _pobieranie = false; }
-      }) { IsBackground = true };
-      w.Start();
+      }) { IsBackground = true }.Start();
     }
 
     /// <summary>
@@ -640,15 +638,15 @@ namespace TrenerUstawki
       p.Children.Add(kontakt);
       var info = new TextBlock { Foreground = Styl.Szary, FontFamily = Styl.Tekstowa, FontSize = 12, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
       p.Children.Add(info);
-      Func<string, Brush, Brush, Button> nP = (t, tlo, kolor) => new Button { Content = t, Padding = new Thickness(14, 7, 14, 7), Margin = new Thickness(8, 0, 0, 0), FontFamily = Styl.Tekstowa, FontWeight = FontWeights.SemiBold, FontSize = 13, Background = tlo, Foreground = kolor, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+      Func<string, Brush, Brush, Button> nPrzycisk = (t, tlo, kolor) => new Button { Content = t, Padding = new Thickness(14, 7, 14, 7), Margin = new Thickness(8, 0, 0, 0), FontFamily = Styl.Tekstowa, FontWeight = FontWeights.SemiBold, FontSize = 13, Background = tlo, Foreground = kolor, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
       var przyciski = new WrapPanel { Margin = new Thickness(0, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
-      var nie = nP(J.T("Nie pytaj więcej", "Don't ask again"), Styl.TloKafelka, Styl.Szary);
+      var nie = nPrzycisk(J.T("Nie pytaj więcej", "Don't ask again"), Styl.TloKafelka, Styl.Szary);
       // Writes the value MozeZapytaj checks to stop asking; a write error is ignored and the
       // window closes anyway.
       nie.Click += (x, y) => { try { File.WriteAllText(Plik, "nie"); } catch (Exception) { } w.Close(); };
-      var pozniej = nP(J.T("Nie teraz", "Not now"), Styl.TloKafelka, Styl.Bialy);
+      var pozniej = nPrzycisk(J.T("Nie teraz", "Not now"), Styl.TloKafelka, Styl.Bialy);
       pozniej.Click += (x, y) => w.Close();
-      var wyslij = nP(J.T("Wyślij", "Send"), Styl.Zloty, Brushes.Black);
+      var wyslij = nPrzycisk(J.T("Wyślij", "Send"), Styl.Zloty, Brushes.Black);
       wyslij.Click += (x, y) =>
       {
         // Sending needs a star rating or non-blank text; the e-mail is optional.
@@ -656,10 +654,10 @@ namespace TrenerUstawki
         wyslij.IsEnabled = false; info.Text = J.T("Wysyłam…", "Sending…");
         // Control values are copied on the UI thread because the worker thread below cannot read
         // WPF controls.
-        var tekst = wiadomosc.Text; var odp = kontakt.Text; var o = ocena;
+        var tekst = wiadomosc.Text; var email = kontakt.Text; var o = ocena;
         new Thread(() =>
         {
-          var ok = Wyslij(o, tekst, odp);
+          var ok = Wyslij(o, tekst, email);
           // Results are marshalled back through the window's dispatcher; on failure the Send
           // button is enabled again for a retry.
           w.Dispatcher.BeginInvoke((Action)(() =>
@@ -682,11 +680,11 @@ namespace TrenerUstawki
     /// the licence state; success is whatever Serwer.Ok reports, and any exception is logged and
     /// turned into false so the window shows its retry message.
     /// </summary>
-    static bool Wyslij(int ocena, string tekst, string odpowiedz)
+    static bool Wyslij(int ocena, string tekst, string email)
     {
       try
       {
-        var odp = Serwer.Wyslij("/opinia", new Dictionary<string, object> { { "ocena", ocena }, { "tekst", (tekst ?? "").Trim() }, { "email", (odpowiedz ?? "").Trim() }, { "wersja", 51 }, { "jezyk", J.EN ? "en" : "pl" }, { "gry", Historia.Wczytaj().Count }, { "pelna", Licencja.Aktywna ? "tak" : "nie" } }, 15000);
+        var odp = Serwer.Wyslij("/opinia", new Dictionary<string, object> { { "ocena", ocena }, { "tekst", (tekst ?? "").Trim() }, { "email", (email ?? "").Trim() }, { "wersja", 51 }, { "jezyk", J.EN ? "en" : "pl" }, { "gry", Historia.Wczytaj().Count }, { "pelna", Licencja.Aktywna ? "tak" : "nie" } }, 15000);
         var ok = Serwer.Ok(odp);
         Pliki.Loguj("Opinia wyslana: " + (ok ? "ok" : Serwer.Powod(odp)));
         return ok;

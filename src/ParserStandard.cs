@@ -430,7 +430,7 @@ namespace TrenerUstawki
         {
             // Gives null when the player has no entity yet, the entity is missing or the tag is
             // unset.
-            return _graczEncja.TryGetValue(pid, out int e) && _e.TryGetValue(e, out var p) ? T(p, "MULLIGAN_STATE") : null;
+            return _graczEncja.TryGetValue(pid, out int encjaGracza) && _e.TryGetValue(encjaGracza, out var gracz) ? T(gracz, "MULLIGAN_STATE") : null;
         }
 
         /// <summary>
@@ -457,14 +457,14 @@ namespace TrenerUstawki
                 // Names starting with UNKNOWN are not stored.
                 if (zaNazwa.Success && zaKarta.Success && !zaNazwa.Groups[1].Value.StartsWith("UNKNOWN", StringComparison.Ordinal))
                     _nazwyKart[zaKarta.Groups[1].Value] = zaNazwa.Groups[1].Value;
-                var je = E(id);
+                var encja = E(id);
                 // Only fills an empty card id, so an id already known is not overwritten.
-                if (zaKarta.Success && je.Karta.Length == 0) je.Karta = zaKarta.Groups[1].Value;
+                if (zaKarta.Success && encja.Karta.Length == 0) encja.Karta = zaKarta.Groups[1].Value;
                 // kontroler z referencji, jeśli encja go jeszcze nie ma
-                if (!je.Tagi.ContainsKey("CONTROLLER"))
+                if (!encja.Tagi.ContainsKey("CONTROLLER"))
                 {
                     var gw = ReGracz.Match(odw);
-                    if (gw.Success) je.Tagi["CONTROLLER"] = gw.Groups[1].Value;
+                    if (gw.Success) encja.Tagi["CONTROLLER"] = gw.Groups[1].Value;
                 }
 
                 return id;
@@ -517,7 +517,7 @@ namespace TrenerUstawki
         }
 
         // czy tryb gry jest obsługiwany (bez Battlegrounds i Mercenaries)
-        private static bool Graj(string typ)
+        private static bool TrybObslugiwany(string typ)
         {
             // A null type, before any GameType line, counts as unsupported, so Stan returns an
             // empty state.
@@ -532,7 +532,7 @@ namespace TrenerUstawki
             var s = new StanStandard();
             // An empty StanStandard is returned while there is no match, for an unsupported mode
             // or while the local player is unknown.
-            if (!_jestGra || !Graj(_typ) || _lokalny < 0) return s;
+            if (!_jestGra || !TrybObslugiwany(_typ) || _lokalny < 0) return s;
             int o = Rywal();
             var ja = _graczEncja.TryGetValue(_lokalny, out int a) ? E(a) : null;
             var on = o > 0 && _graczEncja.TryGetValue(o, out int od) ? E(od) : null;
@@ -599,16 +599,16 @@ namespace TrenerUstawki
                     // Used cards outside the known entries get their own rows with Zostalo 0, and
                     // their copies come off the shared row; e.g. 3 unknown copies with 1 used
                     // gives the shared row Wszystkie 3 and Zostalo 2.
-                    var znane = new HashSet<string>(s.Talia.Select(k => k.Id)); int kt = 0;
+                    var znane = new HashSet<string>(s.Talia.Select(k => k.Id)); int zuzyteNieznane = 0;
                     foreach (var kv in wykorzystane.Where(p => !znane.Contains(p.Key)))
                     {
-                        kt += kv.Value;
+                        zuzyteNieznane += kv.Value;
                         // First always finds a match, because every key of wykorzystane came from
                         // moje.
                         var e = moje.First(x => x.Karta == kv.Key);
                         s.Talia.Add(new KartaTalii { Id = kv.Key, Nazwa = Nazwa(kv.Key), Koszt = N(e, "COST"), Wszystkie = kv.Value, Zostalo = 0 });
                     }
-                    s.Talia.Add(new KartaTalii { Nazwa = J.T("Nowe karty (jeszcze bez nazwy)", "New cards (name not known yet)"), Koszt = -1, Wszystkie = nieznane, Zostalo = Math.Max(0, nieznane - kt) });
+                    s.Talia.Add(new KartaTalii { Nazwa = J.T("Nowe karty (jeszcze bez nazwy)", "New cards (name not known yet)"), Koszt = -1, Wszystkie = nieznane, Zostalo = Math.Max(0, nieznane - zuzyteNieznane) });
                 }
             }
             else
@@ -649,15 +649,15 @@ namespace TrenerUstawki
                 // DISPLAYED_CREATOR is preferred over CREATOR; the first matching case below sets
                 // the note, and a creator equal to the opponent's player entity or missing from _e
                 // gives no "created" note.
-                int kraba = N(r, "DISPLAYED_CREATOR");
-                if (kraba == 0) kraba = N(r, "CREATOR");
+                int tworca = N(r, "DISPLAYED_CREATOR");
+                if (tworca == 0) tworca = N(r, "CREATOR");
                 if (r.Karta.StartsWith("GAME_005", StringComparison.Ordinal) || r.Karta.Contains("_COIN"))
                     w.Opis = null;
-                else if (kraba > 0 && kraba != (on != null ? on.Id : -1) && _e.ContainsKey(kraba))
+                else if (tworca > 0 && tworca != (on != null ? on.Id : -1) && _e.ContainsKey(tworca))
                 {
-                    string tw = E(kraba).Karta;
-                    string n = Nazwa(tw);
-                    w.Opis = n != null && n != tw ? J.T("stworzona: ", "created by: ") + n : J.T("stworzona", "created");
+                    string kartaTworcy = E(tworca).Karta;
+                    string n = Nazwa(kartaTworcy);
+                    w.Opis = n != null && n != kartaTworcy ? J.T("stworzona: ", "created by: ") + n : J.T("stworzona", "created");
                 }
                 else if (r.BylaWGrze) w.Opis = J.T("wróciła na rękę", "returned to hand");
                 else if (r.Wymiana) w.Opis = J.T("wymieniona", "replaced");
@@ -686,8 +686,8 @@ namespace TrenerUstawki
             s.Mulligan = ja != null && T(ja, "MULLIGAN_STATE") == "INPUT";
             // The starting hand is listed only while the local MULLIGAN_STATE is INPUT, ordered by
             // hand position and without coin-like cards.
-            if (s.Mulligan) foreach (var kv in moje.Where(x => T(x, "ZONE") == "HAND" && x.Karta.Length > 0 && !x.Karta.StartsWith("GAME_005", StringComparison.Ordinal) && !x.Karta.Contains("_COIN")).OrderBy(x => N(x, "ZONE_POSITION")))
-                s.MojaRekaStart.Add(new KartaWRece { Pozycja = N(kv, "ZONE_POSITION"), Id = kv.Karta, Nazwa = Nazwa(kv.Karta) });
+            if (s.Mulligan) foreach (var e in moje.Where(x => T(x, "ZONE") == "HAND" && x.Karta.Length > 0 && !x.Karta.StartsWith("GAME_005", StringComparison.Ordinal) && !x.Karta.Contains("_COIN")).OrderBy(x => N(x, "ZONE_POSITION")))
+                s.MojaRekaStart.Add(new KartaWRece { Pozycja = N(e, "ZONE_POSITION"), Id = e.Karta, Nazwa = Nazwa(e.Karta) });
             // The mulligan snapshot stays available for the rest of the match once captured.
             if (_poMulliganie != null) s.RekaPoMulliganie = _poMulliganie;
             s.MojeLiczniki = Liczniki(_lokalny, ja, moje);
@@ -762,8 +762,8 @@ namespace TrenerUstawki
             int zwloki = N(gracz, "CORPSES");
             // Corpses are shown only when the player's class resolves to DEATHKNIGHT.
             if (zwloki > 0 && KlasaGracza(gracz) == "DEATHKNIGHT") wyniki.Add(J.T("Zwłoki: ", "Corpses: ") + zwloki);
-            foreach (var s in karty.Where(x => T(x, "ZONE") == "SECRET" && N(x, "QUEST_PROGRESS_TOTAL") > 0))
-                wyniki.Add(J.T("Zadanie", "Quest") + (s.Karta.Length > 0 ? " (" + Nazwa(s.Karta) + ")" : "") + ": " + N(s, "QUEST_PROGRESS") + "/" + N(s, "QUEST_PROGRESS_TOTAL"));
+            foreach (var zadanie in karty.Where(x => T(x, "ZONE") == "SECRET" && N(x, "QUEST_PROGRESS_TOTAL") > 0))
+                wyniki.Add(J.T("Zadanie", "Quest") + (zadanie.Karta.Length > 0 ? " (" + Nazwa(zadanie.Karta) + ")" : "") + ": " + N(zadanie, "QUEST_PROGRESS") + "/" + N(zadanie, "QUEST_PROGRESS_TOTAL"));
 
             // sekrety w grze (bez postępu zadania)
             int sekrety = karty.Count(x => T(x, "ZONE") == "SECRET" && N(x, "QUEST_PROGRESS_TOTAL") == 0 && T(x, "SECRET") == "1");

@@ -56,20 +56,20 @@ namespace TrenerUstawki
                 File.Delete(Plik);
                 // A whitespace-only file counts as no crash.
                 if (blad.Trim().Length == 0) return;
-                MessageBoxResult q = MessageBox.Show(J.T("Podczas ostatniego uruchomienia Trener napotkał błąd.\n\nCzy wysłać raport do autora? Zawiera tylko opis błędu, numer wersji i ostatnie wpisy z dziennika Trenera. Dzięki temu poprawię błąd szybciej.", "Trener Ustawki ran into an error last time.\n\nSend a report to the author? It only contains the error description, the version number and the last entries from the app's log. It helps me fix it faster."), "Trener Ustawki", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                if (q != MessageBoxResult.Yes) return;
+                MessageBoxResult odpowiedz = MessageBox.Show(J.T("Podczas ostatniego uruchomienia Trener napotkał błąd.\n\nCzy wysłać raport do autora? Zawiera tylko opis błędu, numer wersji i ostatnie wpisy z dziennika Trenera. Dzięki temu poprawię błąd szybciej.", "Trener Ustawki ran into an error last time.\n\nSend a report to the author? It only contains the error description, the version number and the last entries from the app's log. It helps me fix it faster."), "Trener Ustawki", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (odpowiedz != MessageBoxResult.Yes) return;
                 string log = "";
                 // Keeps at most the last 120 lines: 300 lines skip 180, while 50 lines skip
                 // Math.Max(0, -70) = 0. A read failure leaves the log empty and the report is
                 // still sent.
-                try { string lf = System.IO.Path.Combine(Pliki.Folder, "log.txt"); if (File.Exists(lf)) { var all = File.ReadAllLines(lf, Encoding.UTF8); log = string.Join("\n", all.Skip(Math.Max(0, all.Length - 120))); } } catch (Exception) { }
+                try { string plikLogu = System.IO.Path.Combine(Pliki.Folder, "log.txt"); if (File.Exists(plikLogu)) { var linie = File.ReadAllLines(plikLogu, Encoding.UTF8); log = string.Join("\n", linie.Skip(Math.Max(0, linie.Length - 120))); } } catch (Exception) { }
                 // The error keeps its first 19000 characters, where the exception starts. The log
                 // keeps its last 39000, which are the newest entries.
                 Dictionary<string, object> dane = new Dictionary<string, object> { { "blad", blad.Length > 19000 ? blad.Substring(0, 19000) : blad }, { "log", log.Length > 39000 ? log.Substring(log.Length - 39000) : log }, { "wersja", 51 }, { "system", Environment.OSVersion.VersionString }, { "jezyk", J.EN ? "en" : "pl" } };
                 // Sending runs off the UI thread so the 15000 timeout cannot freeze the window.
                 // Exceptions are caught inside the thread because an unhandled one there would end
                 // the process.
-                var t = new System.Threading.Thread(delegate() { try { var w = Serwer.Wyslij("/raport", dane, 15000); Pliki.Loguj("Raport bledu wyslany: " + (Serwer.Ok(w) ? "ok" : Serwer.Powod(w))); } catch (Exception ex) { Pliki.Loguj("Raport bledu (wysylka): " + ex.Message); } });
+                var t = new System.Threading.Thread(delegate() { try { var odp = Serwer.Wyslij("/raport", dane, 15000); Pliki.Loguj("Raport bledu wyslany: " + (Serwer.Ok(odp) ? "ok" : Serwer.Powod(odp))); } catch (Exception ex) { Pliki.Loguj("Raport bledu (wysylka): " + ex.Message); } });
                 // A background thread does not keep the process alive when the app closes, so a
                 // pending send may be dropped.
                 t.IsBackground = true; t.Start();
