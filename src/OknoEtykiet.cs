@@ -293,8 +293,8 @@ namespace TrenerUstawki
                     {
                         // Lines without '=' or with it first are skipped; any value other than "0"
                         // reads as on, so "x" or an empty value enable the feature.
-                        int r = l.IndexOf('=');
-                        if (r > 0) _stan[l.Substring(0, r).Trim()] = l.Substring(r + 1).Trim() != "0";
+                        int znakRownosci = l.IndexOf('=');
+                        if (znakRownosci > 0) _stan[l.Substring(0, znakRownosci).Trim()] = l.Substring(znakRownosci + 1).Trim() != "0";
                     }
             }
             catch (Exception e) { _stan = null; Pliki.Loguj("Funkcje: " + e.Message); }
@@ -408,14 +408,14 @@ namespace TrenerUstawki
 
                 // When this returns true, the final message adds a line asking to restart the
                 // game.
-                bool bylaDotad = LogiHearthstone.Wlacz();
+                bool wlaczonoLog = LogiHearthstone.Wlacz();
                 string koniec = "Gotowe! Trener Ustawki jest zainstalowany.\n\n" +
                     "• Skrót „Trener Ustawki” jest na pulpicie – otwiera menu Trenera (ustawienia, statystyki, pełna wersja)\n" +
                     "• Okienka pojawią się, gdy włączysz grę w Ustawce\n" +
-                    (bylaDotad ? "• Jeśli Hearthstone jest teraz włączony, uruchom go ponownie (żeby zaczął zapisywać log)\n" : "") +
+                    (wlaczonoLog ? "• Jeśli Hearthstone jest teraz włączony, uruchom go ponownie (żeby zaczął zapisywać log)\n" : "") +
                     "\nTen plik instalatora możesz już usunąć.";
                 MessageBox.Show(
-                    J.T(koniec, "Done! Trener Ustawki is installed.\n\n• The “Trener Ustawki” shortcut is on your desktop – it opens the Trener menu (settings, stats, full version)\n• Its windows appear when you start a Battlegrounds game\n" + (bylaDotad ? "• If Hearthstone is running now, restart it (so it starts writing the log)\n" : "") + "\nYou can delete this installer file now."),
+                    J.T(koniec, "Done! Trener Ustawki is installed.\n\n• The “Trener Ustawki” shortcut is on your desktop – it opens the Trener menu (settings, stats, full version)\n• Its windows appear when you start a Battlegrounds game\n" + (wlaczonoLog ? "• If Hearthstone is running now, restart it (so it starts writing the log)\n" : "") + "\nYou can delete this installer file now."),
                     "Trener Ustawki", MessageBoxButton.OK, MessageBoxImage.Information);
                 // The installed copy is started last, after the shortcuts exist and the dialog is
                 // closed.
@@ -505,13 +505,13 @@ namespace TrenerUstawki
         // Zwraca true, gdy uzytkownik potwierdzil odinstalowanie (program ma sie zakonczyc).
         public static bool Odinstaluj()
         {
-            var pytanie = MessageBox.Show(
+            var decyzja = MessageBox.Show(
                 J.T("Odinstalować Trenera Ustawki?\n\nUsunę program i skróty (pulpit, autostart).", "Uninstall Trener Ustawki?\n\nThis removes the program and its shortcuts (desktop, autostart)."),
                 "Trener Ustawki",
                 MessageBoxButton.YesNo, MessageBoxImage.Question);
             // Returns false only when the first question is declined; the data question cannot
             // cancel.
-            if (pytanie != MessageBoxResult.Yes) return false;
+            if (decyzja != MessageBoxResult.Yes) return false;
 
             bool usunacStatystyki = MessageBox.Show(
                 J.T("Usunąć też historię gier, statystyki i ustawienia?\n\n(„Nie” = zostaną, przydadzą się przy ponownej instalacji)", "Also delete your game history, statistics and settings?\n\n(“No” = they stay, useful if you reinstall)"),

@@ -52,7 +52,7 @@ namespace TrenerUstawki
             zamknij.MouseLeftButtonDown += (s, e) => { e.Handled = true; _menu.Close(); };
             panel.Children.Add(Styl.Tytul(
                 "Trener Ustawki",
-                (J.T("wersja ", "Battlegrounds Coach · version ")) + 51, zamknij));
+                J.T("wersja ", "Battlegrounds Coach · version ") + 51, zamknij));
 
             // The licence bar reads its state once here, so a purchase made while the menu is open
             // shows only after the next rebuild.
@@ -110,7 +110,7 @@ namespace TrenerUstawki
                     // The setter also clears _ostatniWidok, as the language switch does, so that
                     // Odswiez draws the view again instead of keeping the one built with the old
                     // flags.
-                    przel.Add(PrzelacznikMenu((J.T(f[1], f[2])), () => Funkcje.On(klucz),
+                    przel.Add(PrzelacznikMenu(J.T(f[1], f[2]), () => Funkcje.On(klucz),
                         v => { Funkcje.Ustaw(klucz, v); _ostatniWidok = null; Odswiez(); }));
                 }
                 // A group with no matching rows still gets its caption (for "U" and "S") and an
@@ -267,17 +267,17 @@ namespace TrenerUstawki
         private static FrameworkElement KafelekMenu(string ikona, string tytul, string opis, Action akcja, Action prawy = null)
         {
             // Horizontal row: a 22-wide icon column, then the title and description stacked.
-            StackPanel s = new StackPanel { Orientation = Orientation.Horizontal };
-            s.Children.Add(new TextBlock
+            StackPanel zawartosc = new StackPanel { Orientation = Orientation.Horizontal };
+            zawartosc.Children.Add(new TextBlock
             {
                 Text = ikona, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 18,
                 Foreground = Styl.Zloty, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 0), Width = 22
             });
-            StackPanel tr = new StackPanel();
-            tr.Children.Add(new TextBlock { Text = tytul, Foreground = Styl.Bialy, FontFamily = Styl.Tekstowa, FontSize = 13.5, FontWeight = FontWeights.SemiBold });
-            tr.Children.Add(new TextBlock { Text = opis, Foreground = Styl.Szary, FontFamily = Styl.Tekstowa, FontSize = 11.5 });
-            s.Children.Add(tr);
+            StackPanel teksty = new StackPanel();
+            teksty.Children.Add(new TextBlock { Text = tytul, Foreground = Styl.Bialy, FontFamily = Styl.Tekstowa, FontSize = 13.5, FontWeight = FontWeights.SemiBold });
+            teksty.Children.Add(new TextBlock { Text = opis, Foreground = Styl.Szary, FontFamily = Styl.Tekstowa, FontSize = 11.5 });
+            zawartosc.Children.Add(teksty);
 
             // The two brushes are captured by the hover handlers below; each tile gets its own
             // highlight brush.
@@ -285,20 +285,20 @@ namespace TrenerUstawki
             SolidColorBrush podswietlone = new SolidColorBrush(Color.FromArgb(0xFF, 0x28, 0x2C, 0x42));
             Border b = new Border
             {
-                Child = s, Background = normalne, CornerRadius = new CornerRadius(8),
+                Child = zawartosc, Background = normalne, CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(12, 9, 10, 9), Margin = new Thickness(0, 0, 6, 6),
                 BorderBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)), BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand
             };
             // Hover only swaps the background between the two captured brushes.
-            b.MouseEnter += (s2, e) => b.Background = podswietlone;
-            b.MouseLeave += (s2, e) => b.Background = normalne;
+            b.MouseEnter += (s, e) => b.Background = podswietlone;
+            b.MouseLeave += (s, e) => b.Background = normalne;
             // Handled stops the click from reaching the frame's drag handler; the action runs
             // through UruchomMenu so an exception is logged.
-            b.MouseLeftButtonDown += (s2, e) => { e.Handled = true; UruchomMenu(akcja); };
+            b.MouseLeftButtonDown += (s, e) => { e.Handled = true; UruchomMenu(akcja); };
             // The right-click handler is attached only when a second action was passed; otherwise
             // a right click does nothing on the tile.
-            if (prawy != null) b.MouseRightButtonDown += (s2, e) => { e.Handled = true; UruchomMenu(prawy); };
+            if (prawy != null) b.MouseRightButtonDown += (s, e) => { e.Handled = true; UruchomMenu(prawy); };
             return b;
         }
 
@@ -332,7 +332,7 @@ namespace TrenerUstawki
             {
                 bool wl = stan();
                 // Gold track when on, dark grey when off.
-                tor.Background = wl ? (Brush)Styl.Zloty : new SolidColorBrush(Color.FromArgb(0xFF, 0x3C, 0x40, 0x56));
+                tor.Background = wl ? Styl.Zloty : new SolidColorBrush(Color.FromArgb(0xFF, 0x3C, 0x40, 0x56));
                 // The knob's position is set by alignment alone, so it jumps to the side with no
                 // animation.
                 kropka.HorizontalAlignment = wl ? HorizontalAlignment.Right : HorizontalAlignment.Left;
@@ -407,8 +407,8 @@ namespace TrenerUstawki
                 // whole menu, the highlight moves to the newly chosen button.
                 bool aktywna = J.EN == tenEn;
                 Button b = PrzyciskMenu(tenEn ? "English" : "Polski",
-                    aktywna ? (Brush)Styl.Zloty : new SolidColorBrush(Color.FromArgb(0xFF, 0x28, 0x2C, 0x42)),
-                    aktywna ? (Brush)Brushes.Black : Styl.Bialy);
+                    aktywna ? Styl.Zloty : new SolidColorBrush(Color.FromArgb(0xFF, 0x28, 0x2C, 0x42)),
+                    aktywna ? Brushes.Black : Styl.Bialy);
                 b.Padding = new Thickness(12, 4, 12, 4);
                 b.Click += (s, e) =>
                 {

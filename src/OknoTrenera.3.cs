@@ -237,7 +237,7 @@ namespace TrenerUstawki
                 bool wybor = hsNaWierzchu && !WalkaNaEkranie() && _stan.WUstawce && !_stan.Walka && !_stan.Zakonczona && _stan.Tura > 0;
                 // The arrangement target is used only when it was computed for the current
                 // pre-combat key, so a suggestion left over from an earlier board is never drawn.
-                var szafa = wybor && _notatki.SymulatorWalki && Funkcje.On("ustawienie") && _celUstawienia != null && _kluczPrzed != null && _ustawienieDla == _kluczPrzed ? _celUstawienia : null;
+                var celUstawienia = wybor && _notatki.SymulatorWalki && Funkcje.On("ustawienie") && _celUstawienia != null && _kluczPrzed != null && _ustawienieDla == _kluczPrzed ? _celUstawienia : null;
                 bool karczmaOn = Funkcje.On("karczma");
                 // -1 means no purchase is marked. The purchase reason is cleared every tick, and
                 // only AktualizujDoradce or NajlepszyZakup can fill it again.
@@ -245,7 +245,7 @@ namespace TrenerUstawki
                 if (wybor && !blokada) { if (karczmaOn || Funkcje.On("buildy")) AktualizujDoradce(_stan); }
                 if (wybor) { if (karczmaOn && !blokada) nKupic = NajlepszyZakup(_stan, wybrany); }
                 _znaczniki.Aktualizuj(wybor ? _stan.Karczma : null, karczmaOn ? wybrany : null, _notatki,
-                    karczmaOn ? KartaDlaPartnera() : null, szafa, nKupic);
+                    karczmaOn ? KartaDlaPartnera() : null, celUstawienia, nKupic);
                 // Standard, Dzicz, Twist i inne tryby: tracker talii.
                 if (OdswiezStandard(fSkala)) return;
                 if (blokada)
@@ -272,8 +272,8 @@ namespace TrenerUstawki
                     _panelBuildy.Schowaj(); _panelLobby.Schowaj(); _panelWalka.Schowaj(); _panelWybor.Schowaj();
                     return;
                 }
-                bool vUstawce = _widok.WUstawce && _widok.Tura > 0 && !_widok.Zakonczona;
-                bool walkaZywa = vUstawce && WalkaNaEkranie();
+                bool wUstawce = _widok.WUstawce && _widok.Tura > 0 && !_widok.Zakonczona;
+                bool walkaZywa = wUstawce && WalkaNaEkranie();
                 AktualizujPartnera();
                 // During live combat the main window hides unless it was pinned from the menu. It
                 // also hides when the "tempo" feature is off.
@@ -290,9 +290,9 @@ namespace TrenerUstawki
                 }
                 // Each panel receives null rows when its condition fails. The choice panel checks
                 // the live _stan instead of the displayed _widok.
-                _panelBuildy.Pokaz(vUstawce && Funkcje.On("buildy") ? WierszeBuildow(_widok, wybrany) : null, fSkala);
-                _panelLobby.Pokaz(vUstawce && Funkcje.On("lobby") ? WierszeLobby(_widok) : null, fSkala);
-                _panelWalka.Pokaz(vUstawce && _notatki.SymulatorWalki && Funkcje.On("walka") ? WierszeWalki(_stan) : null, fSkala);
+                _panelBuildy.Pokaz(wUstawce && Funkcje.On("buildy") ? WierszeBuildow(_widok, wybrany) : null, fSkala);
+                _panelLobby.Pokaz(wUstawce && Funkcje.On("lobby") ? WierszeLobby(_widok) : null, fSkala);
+                _panelWalka.Pokaz(wUstawce && _notatki.SymulatorWalki && Funkcje.On("walka") ? WierszeWalki(_stan) : null, fSkala);
                 _panelWybor.Pokaz(hsNaWierzchu && Funkcje.On("wybor") && _stan.WUstawce && !_stan.Zakonczona && _stan.Tura > 0 && !WalkaNaEkranie() ? WierszeWyboru(_stan) : null, fSkala);
             }
             catch (Exception e) { Pliki.Loguj("Odswiez: " + e); }
@@ -438,7 +438,7 @@ namespace TrenerUstawki
             int poziom = Math.Max(1, s.Poziom);
             linie.Add(L("TRENER USTAWKI  -  tura " + s.Tura + (s.Walka ? J.T(" · walka", " · combat") : ""), Zloty, true));
             // Poziom, życie, złoto i koszt ulepszenia jednym wierszem: etykiety na górze, wartości pod nimi, by kolumny zostały w pionie.
-            linie.Add(L("\x01" + J.T("Poziom|", "Tier|") + poziom + J.T("|Życie|", "|Health|") + (s.ZnamZycie ? s.Zycie.ToString() : "?")
+            linie.Add(L(ZnakStat + J.T("Poziom|", "Tier|") + poziom + J.T("|Życie|", "|Health|") + (s.ZnamZycie ? s.Zycie.ToString() : "?")
                         + J.T("|Złoto|", "|Gold|") + (!s.Walka && s.Zloto >= 0 ? s.Zloto.ToString() : "–")
                         + (!s.Walka && s.KosztUlepszenia >= 0 && poziom < 6 ? J.T("|Ulepsz.|", "|Upgrade|") + s.KosztUlepszenia : ""), Bialy, false));
             // Session, advice, board, hero-power and pair lines follow the title and the stats

@@ -24,10 +24,10 @@ namespace TrenerUstawki
         // Kolejność tak, jak stoją na ekranie (od lewej).
         List<Wiersz> WierszeWyboru(StanGry s)
         {
-            var prz = new List<Wiersz>();
+            var wiersze = new List<Wiersz>();
             // With no choice or a single choice there is nothing to compare, so the method returns
             // an empty list.
-            if (s.Wybor == null || s.Wybor.Count < 2) return prz;
+            if (s.Wybor == null || s.Wybor.Count < 2) return wiersze;
 
             // Domyślnie średnie MIEJSCE (od 1 do 8, niżej = lepiej).
             // Tylko gdy przedmiotu nie ma, spada na wpływ karty.
@@ -40,7 +40,7 @@ namespace TrenerUstawki
                 return new { Nazwa = o.Key, Wartosc = w, Przedmiot = p != null };
             }).ToList();
             var konkrety = oceny.Where(o => o.Wartosc != null).ToList();
-            if (konkrety.Count == 0) return prz;
+            if (konkrety.Count == 0) return wiersze;
             // Lower is better for both kinds of value, so the smallest value among the rated
             // choices is the one to highlight.
             double najlepszy = konkrety.Min(o => o.Wartosc.Value);
@@ -69,12 +69,12 @@ namespace TrenerUstawki
                 }
                 // The best choice gets a star instead of its ordinal, and its detail line turns
                 // grey so only the title stands out in green.
-                bool najlepszy_ruch = ReferenceEquals(kolor, Zielony);
-                prz.Add(new Wiersz((najlepszy_ruch ? "★ " : nr + ". ") + o.Nazwa, najlepszy_ruch ? Zielony : Bialy, true) { Rozmiar = 13 });
-                prz.Add(new Wiersz("    " + tekst, ReferenceEquals(kolor, Zielony) ? Szary : kolor, false) { Rozmiar = 12 });
+                bool najlepszyRuch = ReferenceEquals(kolor, Zielony);
+                wiersze.Add(new Wiersz((najlepszyRuch ? "★ " : nr + ". ") + o.Nazwa, najlepszyRuch ? Zielony : Bialy, true) { Rozmiar = 13 });
+                wiersze.Add(new Wiersz("    " + tekst, ReferenceEquals(kolor, Zielony) ? Szary : kolor, false) { Rozmiar = 12 });
             }
-            prz.Add(new Wiersz(J.T("Kolejność jak na ekranie, od lewej. Dane: Firestone, ostatni tydzień.", "Same order as on screen, from the left. Data: Firestone, last week."), Szary, false) { Rozmiar = 11 });
-            return prz;
+            wiersze.Add(new Wiersz(J.T("Kolejność jak na ekranie, od lewej. Dane: Firestone, ostatni tydzień.", "Same order as on screen, from the left. Data: Firestone, last week."), Szary, false) { Rozmiar = 11 });
+            return wiersze;
         }
 
         // Jaki zakup jest najlepszy w tej turze: liczy się wpływ karty w tej turze, zysk w następnej
@@ -88,7 +88,7 @@ namespace TrenerUstawki
             if (s == null || s.Tura < 1 || s.Karczma == null || s.Karczma.Count == 0) return -1;
 
             // Co gracz ma najczęściej, dostaje zniżkę.
-            var plemiona = s.MojeKarty.SelectMany(id => Karty.Plemiona(id) ?? new string[0])
+            var najczestszePlemie = s.MojeKarty.SelectMany(id => Karty.Plemiona(id) ?? new string[0])
                 .Where(p => p != "ALL").GroupBy(p => p).Select(g => new { P = g.Key, N = g.Count() })
                 .OrderByDescending(x => x.N).FirstOrDefault();
             // Without a chosen build the set stays empty, so no card receives the key-card bonus.
@@ -102,21 +102,21 @@ namespace TrenerUstawki
                 // Cards listed as tavern spells are never recommended.
                 if (s.CzaryKarczmy != null && s.CzaryKarczmy.Contains(k)) continue;   // czary karczmy pomijamy
                 var wpl = Oceny.WplywWTurze(k, s.Tura);
-                double cena = ZyskZakupu(s.Karczma[i].Key);
+                double zysk = ZyskZakupu(s.Karczma[i].Key);
                 // A card with no turn-impact data is considered only when its next-fight gain is
                 // at least 0.05.
-                if (wpl == null && cena < 0.05) continue;
-                bool puleciuTy = plemiona != null && plemiona.N >= 2 && (Karty.Plemiona(k) ?? new string[0]).Any(p => p == plemiona.P);
+                if (wpl == null && zysk < 0.05) continue;
+                bool pasujePlemie = najczestszePlemie != null && najczestszePlemie.N >= 2 && (Karty.Plemiona(k) ?? new string[0]).Any(p => p == najczestszePlemie.P);
                 bool kluczowa = kluczowe.Contains(k);
                 // Score = turn impact minus next-fight gain, and lower is better. Example: impact
                 // -0.10 and gain 0.04 give -0.14. With the player's top tribe at 3 copies, the
                 // tribe bonus of 0.18 brings it to -0.32. A key build card takes off another 0.12,
                 // for -0.44.
-                double wynik = (wpl ?? 0) - cena;   // im niżej, tym lepszy ruch
+                double wynik = (wpl ?? 0) - zysk;   // im niżej, tym lepszy ruch
                 // The tribe bonus grows by 0.06 per owned copy and is capped at 0.25, so it stops
                 // growing after 4 copies (0.24). The top tribe must have at least 2 copies, and
                 // "ALL" is excluded from counting.
-                if (puleciuTy) wynik -= Math.Min(0.25, 0.06 * plemiona.N);
+                if (pasujePlemie) wynik -= Math.Min(0.25, 0.06 * najczestszePlemie.N);
                 if (kluczowa) wynik -= 0.12;
                 // A strict comparison means that on a tie the leftmost shop slot keeps the pick.
                 if (wynik < minW)
@@ -126,9 +126,9 @@ namespace TrenerUstawki
                     var powody = new List<string>();
                     if (kluczowa) powody.Add(J.T("kluczowa karta Twojego buildu", "a core card of your build"));
                     // The gain is shown in points: a gain of 0.07 reads "+7 pts".
-                    if (cena >= 0.03) powody.Add(J.T("szanse w następnej walce +", "next-fight odds +") + Math.Round(cena * 100) + J.T(" pkt", " pts"));
+                    if (zysk >= 0.03) powody.Add(J.T("szanse w następnej walce +", "next-fight odds +") + Math.Round(zysk * 100) + J.T(" pkt", " pts"));
                     if (wpl != null && wpl.Value < -0.02) powody.Add(J.T("gracze, którzy ją kupują w tej turze, kończą średnio o ", "players who buy it this turn finish ") + Math.Abs(wpl.Value).ToString("0.0#") + J.T(" miejsca wyżej", " places higher on average"));
-                    if (puleciuTy) powody.Add(J.T("pasuje do Twoich kart (", "fits your cards (") + Nazwa(plemiona.P) + " ×" + plemiona.N + ")");
+                    if (pasujePlemie) powody.Add(J.T("pasuje do Twoich kart (", "fits your cards (") + Nazwa(najczestszePlemie.P) + " ×" + najczestszePlemie.N + ")");
                     // The reasons are rebuilt only when a new best card is found, so they always
                     // describe the final pick.
                     powod = nazwa + (powody.Count > 0 ? ": " + string.Join(" · ", powody.ToArray()) : "");
@@ -171,11 +171,11 @@ namespace TrenerUstawki
             if (klucz == null || klucz == _kluczIntro) return;
             // The banner needs the game window on top and a game area at least 200 units tall to
             // be placed in.
-            if (!HearthstoneNaWierzchu() || !OknoStrzalki.ObszarGry(this, out Rect e) || e.Height < 200) return;
+            if (!HearthstoneNaWierzchu() || !OknoStrzalki.ObszarGry(this, out Rect obszar) || obszar.Height < 200) return;
             // The key is stored before showing, so a failing `Pokaz` is logged once rather than
             // retried on every check.
             _kluczIntro = klucz;   // od razu – choćby pokazanie się nie udało
-            try { _intro.Pokaz(tytul, sub, e); }
+            try { _intro.Pokaz(tytul, sub, obszar); }
             catch (Exception ex) { Pliki.Loguj("Intro: " + ex.Message); }
         }
 
@@ -188,7 +188,7 @@ namespace TrenerUstawki
                 // Any failed condition hides the popup, so it disappears as soon as the game, the
                 // feature, the licence or the window state no longer allow it.
                 if (s == null || !Funkcje.On("podglad") || Licencja.Zablokowane || !s.WUstawce || s.Zakonczona || s.Tura <= 0 || s.Tablica == null || s.Tablica.Count == 0
-                    || !HearthstoneNaWierzchu() || !OknoStrzalki.ObszarGry(this, out Rect e) || e.Height < 200) { _podglad.Schowaj(); return; }
+                    || !HearthstoneNaWierzchu() || !OknoStrzalki.ObszarGry(this, out Rect obszar) || obszar.Height < 200) { _podglad.Schowaj(); return; }
                 if (!GetCursorPos(out PUNKT p)) { _podglad.Schowaj(); return; }
                 double sx = 1, sy = 1;
                 var src = PresentationSource.FromVisual(this);
@@ -197,8 +197,8 @@ namespace TrenerUstawki
                 // presentation source.
                 if (src != null && src.CompositionTarget != null) { sx = src.CompositionTarget.TransformFromDevice.M11; sy = src.CompositionTarget.TransformFromDevice.M22; }
                 // znormalizowane wysokością obszaru gry, nie szerokością
-                double xn = (p.X * sx - (e.Left + e.Width / 2)) / e.Height;
-                double yn = (p.Y * sy - e.Top) / e.Height;
+                double xn = (p.X * sx - (obszar.Left + obszar.Width / 2)) / obszar.Height;
+                double yn = (p.Y * sy - obszar.Top) / obszar.Height;
                 // The cursor must lie inside a fixed band: horizontally between -0.70 and -0.53
                 // game-area heights from the centre, and vertically between 0.148 and 0.845
                 // heights from the top. Otherwise the popup hides.
@@ -225,11 +225,10 @@ namespace TrenerUstawki
                     if (s.PlanszeRywali.TryGetValue(g.Karta, out var m)) sb.Append(':').Append(m.Tura).Append(':').Append(m.Ich.Count);
                 }
                 if (_partner != null) sb.Append("|p").Append(_partner.Tura);   // świeża walka partnera też odświeża okno
-                double left = e.Left + e.Width / 2 - 0.52 * e.Height, top = e.Top + (0.148 + i * wN) * e.Height;
-                var stan = s;
+                double left = obszar.Left + obszar.Width / 2 - 0.52 * obszar.Height, top = obszar.Top + (0.148 + i * wN) * obszar.Height;
                 // The content is passed as a callback instead of being built here. The row's top
                 // edge is placed at the hovered row's offset inside the band.
-                _podglad.Pokaz(sb.ToString(), () => TrescPodgladu(stan, gracze), left, top, e.Bottom);
+                _podglad.Pokaz(sb.ToString(), () => TrescPodgladu(s, gracze), left, top, obszar.Bottom);
             }
             catch (Exception ex) { _podglad.Schowaj(); Pliki.Loguj("Podglad: " + ex.Message); }
         }
@@ -237,18 +236,18 @@ namespace TrenerUstawki
         FrameworkElement TrescPodgladu(StanGry s, List<WpisTablicy> gracze)
         {
             var panel = new StackPanel { Width = 236 };
-            bool wszyscyJa = gracze.Any(g => g.Ja);   // jestem na tym miejscu, więc drugi gracz to partner
+            bool jestemTu = gracze.Any(g => g.Ja);   // jestem na tym miejscu, więc drugi gracz to partner
             foreach (var g in gracze)
             {
                 if (g.Ja) continue;
                 string nazwa = g.Nazwa;
                 // A missing name, or one containing an underscore but no space, is replaced by a
                 // generic label.
-                if (string.IsNullOrEmpty(nazwa) || (nazwa.IndexOf(' ') < 0 && nazwa.IndexOf('_') >= 0)) nazwa = wszyscyJa ? "Partner" : J.T("Rywal", "Opponent");
+                if (string.IsNullOrEmpty(nazwa) || (nazwa.IndexOf(' ') < 0 && nazwa.IndexOf('_') >= 0)) nazwa = jestemTu ? "Partner" : J.T("Rywal", "Opponent");
                 MigawkaWalki m = null; List<StronnikSym> plansza = null;
                 // When the user shares this place in duo, the other entry is the partner. Their
                 // board comes from the partner's own combat, not from the rival boards.
-                if (wszyscyJa && s.Duo) { m = _partner; if (m != null) plansza = m.Nasi; }   // plansza partnera z walki partnera
+                if (jestemTu && s.Duo) { m = _partner; if (m != null) plansza = m.Nasi; }   // plansza partnera z walki partnera
                 else if (s.PlanszeRywali.TryGetValue(g.Karta, out m)) plansza = m.Ich;
                 string wiek = null;
                 // A snapshot from the current turn or later reads "this turn". Polish uses "tury"
@@ -256,19 +255,19 @@ namespace TrenerUstawki
                 if (m != null) { int d = s.Tura - m.Tura; wiek = d <= 0 ? J.T("ta tura", "this turn") : d == 1 ? J.T("1 tura temu", "1 turn ago") : d + (d >= 2 && d <= 4 ? J.T(" tury temu", " turns ago") : J.T(" tur temu", " turns ago")); }
                 // The tier from the table wins. Otherwise the snapshot's opponent tier is used,
                 // except for the duo partner, whose snapshot's opponent is not this player.
-                int pz = g.Poziom > 0 ? g.Poziom : (m != null && (!wszyscyJa || !s.Duo) ? m.IchPoziom : 0);
+                int pz = g.Poziom > 0 ? g.Poziom : (m != null && (!jestemTu || !s.Duo) ? m.IchPoziom : 0);
                 if (pz > 0) wiek = J.T("poziom ", "tier ") + pz + (wiek != null ? " · " + wiek : "");
                 if (panel.Children.Count > 0) panel.Children.Add(new Border { Height = 8 });
                 panel.Children.Add(Styl.Tytul(nazwa, wiek));
                 if (plansza == null || plansza.Count == 0)
-                    panel.Children.Add(new TextBlock { Text = wszyscyJa ? J.T("Brak planszy partnera z jego walki.", "No partner board from their combat yet.") : J.T("Jeszcze nie walczyliście – nie znam planszy.", "You haven't fought yet – board unknown."), Foreground = Szary, FontFamily = Styl.Tekstowa, FontSize = 12, TextWrapping = TextWrapping.Wrap });
+                    panel.Children.Add(new TextBlock { Text = jestemTu ? J.T("Brak planszy partnera z jego walki.", "No partner board from their combat yet.") : J.T("Jeszcze nie walczyliście – nie znam planszy.", "You haven't fought yet – board unknown."), Foreground = Szary, FontFamily = Styl.Tekstowa, FontSize = 12, TextWrapping = TextWrapping.Wrap });
                 else foreach (var st in plansza.OrderBy(q => q.Pozycja))
                 {
                     // An id ending in "_G" is reduced to its base id for the name lookup, and the
                     // card is labelled golden.
-                    string tk = st.Karta, rd = tk != null && tk.EndsWith("_G", StringComparison.Ordinal) ? tk.Substring(0, tk.Length - 2) : tk;
-                    string sn = rd != null ? Karty.Nazwa(rd) : null;
-                    panel.Children.Add(Kafelki.Stronnik(rd, (sn ?? "?") + (tk != rd ? J.T(" (złoty)", " (golden)") : ""), st.Atak, st.Zdrowie, st.Tarcza, st.Prowokacja, st.Odrodzenie, st.Jad, st.Szal));
+                    string idKarty = st.Karta, idBazowe = idKarty != null && idKarty.EndsWith("_G", StringComparison.Ordinal) ? idKarty.Substring(0, idKarty.Length - 2) : idKarty;
+                    string nazwaKarty = idBazowe != null ? Karty.Nazwa(idBazowe) : null;
+                    panel.Children.Add(Kafelki.Stronnik(idBazowe, (nazwaKarty ?? "?") + (idKarty != idBazowe ? J.T(" (złoty)", " (golden)") : ""), st.Atak, st.Zdrowie, st.Tarcza, st.Prowokacja, st.Odrodzenie, st.Jad, st.Szal));
                 }
             }
             return panel;
@@ -340,30 +339,30 @@ namespace TrenerUstawki
         // Wiersze o partnerze w duo: co zbiera, co mu podać z ręki i co dla niego leży w karczmie.
         List<Wiersz> WierszePartnera(StanGry s)
         {
-            var prz = new List<Wiersz>();
-            if (!s.Duo || _partner == null) return prz;
+            var wiersze = new List<Wiersz>();
+            if (!s.Duo || _partner == null) return wiersze;
             var pp = PlemiePartnera();
-            prz.Add(new Wiersz("PARTNER", Zloty, true));
+            wiersze.Add(new Wiersz("PARTNER", Zloty, true));
             string nazwaP = _partner.NaszBohater;
             if (string.IsNullOrEmpty(nazwaP) || (nazwaP.IndexOf(' ') < 0 && nazwaP.IndexOf('_') >= 0)) nazwaP = "Partner";
             // Without a tribe of at least 2 copies, only a "mixed board" line follows the header.
-            if (pp.Key == null || pp.Value < 2) { prz.Add(new Wiersz(nazwaP + J.T(": mieszana plansza", ": mixed board"), Szary, false) { Rozmiar = 12.5 }); return prz; }
+            if (pp.Key == null || pp.Value < 2) { wiersze.Add(new Wiersz(nazwaP + J.T(": mieszana plansza", ": mixed board"), Szary, false) { Rozmiar = 12.5 }); return wiersze; }
             string top = Nazwa(pp.Key);
             // The count is the tribe's occurrences out of the partner's board size, for example
             // "(4/7)".
-            prz.Add(new Wiersz(nazwaP + J.T(" zbiera: ", " collects: ") + top + " (" + pp.Value + "/" + _partner.Nasi.Count + ")", Niebieski, false) { Rozmiar = 12.5 });
+            wiersze.Add(new Wiersz(nazwaP + J.T(" zbiera: ", " collects: ") + top + " (" + pp.Value + "/" + _partner.Nasi.Count + ")", Niebieski, false) { Rozmiar = 12.5 });
             // Duplicate hand cards are merged, and cards without a display name are dropped. At
             // most 3 names are shown.
             var zalecane = s.MojaReka.Distinct()
                 .Where(k => DlaPartnera(k, pp.Key, s))
                 .Select(k => Karty.Nazwa(k)).Where(n => !string.IsNullOrEmpty(n)).Take(3).ToList();
-            if (zalecane.Count > 0) prz.Add(new Wiersz(J.T("Podaj partnerowi: ", "Pass to partner: ") + string.Join(", ", zalecane.ToArray()), Zielony, true) { Rozmiar = 12.5 });
+            if (zalecane.Count > 0) wiersze.Add(new Wiersz(J.T("Podaj partnerowi: ", "Pass to partner: ") + string.Join(", ", zalecane.ToArray()), Zielony, true) { Rozmiar = 12.5 });
             // Shop cards are filtered the same way, so at most 3 shop suggestions are listed.
-            var brak = s.Karczma.Select(k => k.Value).Distinct()
+            var wKarczmie = s.Karczma.Select(k => k.Value).Distinct()
                 .Where(k => DlaPartnera(k, pp.Key, s))
                 .Select(k => Karty.Nazwa(k)).Where(n => !string.IsNullOrEmpty(n)).Take(3).ToList();
-            if (brak.Count > 0) prz.Add(new Wiersz(J.T("W karczmie dla partnera: ", "In tavern for partner: ") + string.Join(", ", brak.ToArray()), Szary, false) { Rozmiar = 12.5 });
-            return prz;
+            if (wKarczmie.Count > 0) wiersze.Add(new Wiersz(J.T("W karczmie dla partnera: ", "In tavern for partner: ") + string.Join(", ", wKarczmie.ToArray()), Szary, false) { Rozmiar = 12.5 });
+            return wiersze;
         }
     }
 }

@@ -64,7 +64,7 @@ namespace TrenerUstawki
 				// 2 the header shows "board from 2 turns ago" but no warning. With 3 it shows
 				// both, and the bar is dimmed.
 				szacunek = s.PrzedWalka.StaraPlansza > 2;
-				wiersze.Add(new Wiersz(J.T("Następna walka: ", "Next combat: ") + s.PrzedWalka.Rywal + ((s.PrzedWalka.StaraPlansza > 1) ? (J.T(" (plansza sprzed ", " (board from ") + s.PrzedWalka.StaraPlansza + J.T(" tur)", " turns ago)")) : ""), Szary, false) { Rozmiar = 12.0 });
+				wiersze.Add(new Wiersz(J.T("Następna walka: ", "Next combat: ") + s.PrzedWalka.Rywal + (s.PrzedWalka.StaraPlansza > 1 ? J.T(" (plansza sprzed ", " (board from ") + s.PrzedWalka.StaraPlansza + J.T(" tur)", " turns ago)") : ""), Szary, false) { Rozmiar = 12.0 });
 				if (szacunek)
 				{
 					wiersze.Add(new Wiersz(J.T("Tylko szacunek – rywal mógł mocno zmienić planszę.", "Estimate only – the opponent may have changed their board a lot."), Pomaranczowy, false) { Rozmiar = 11.5 });
@@ -90,7 +90,7 @@ namespace TrenerUstawki
 			// comes from Element, so the text acts only as the row's content key.
 			wiersze.Add(new Wiersz("P|" + Proc(wynik[0]) + Proc(wynik[1]) + Proc(wynik[2]) + szacunek, Bialy, false)
 			{
-				Element = (Func<System.Windows.FrameworkElement>)(() =>
+				Element = () =>
 				{
 					var p = Styl.PasekWalki(w[0], w[1], w[2]);
 					if (szac)
@@ -98,7 +98,7 @@ namespace TrenerUstawki
 						p.Opacity = 0.45;
 					}
 					return p;
-				})
+				}
 			});
 			if (!pelna)
 			{
@@ -112,7 +112,7 @@ namespace TrenerUstawki
 			int zycie = s.PrzedWalka != null ? s.PrzedWalka.NaszeZycie : 0;
 			wiersze.Add(new Wiersz("E|" + Proc(wynik[3]) + "|" + Proc(wynik[4]) + "|" + strata, Bialy, false)
 			{
-				Element = (Func<System.Windows.FrameworkElement>)(() => Styl.RzadPlakietek(Styl.Plakietka(J.T("Eliminacja ", "Lethal ") + Proc(w[3]), w[3] >= 0.5 ? Zielony : Szary), w[4] > 0.005 ? Styl.Plakietka(J.T("Ryzyko ", "Risk ") + Proc(w[4]), Czerwony) : null, strata > 0 ? Styl.Plakietka(J.T("Przegrana: −", "If you lose: −") + strata + J.T(" HP", " HP"), (zycie > 0 && strata * 2 >= zycie) ? Pomaranczowy : Szary) : null))
+				Element = () => Styl.RzadPlakietek(Styl.Plakietka(J.T("Eliminacja ", "Lethal ") + Proc(w[3]), w[3] >= 0.5 ? Zielony : Szary), w[4] > 0.005 ? Styl.Plakietka(J.T("Ryzyko ", "Risk ") + Proc(w[4]), Czerwony) : null, strata > 0 ? Styl.Plakietka(J.T("Przegrana: −", "If you lose: −") + strata + J.T(" HP", " HP"), zycie > 0 && strata * 2 >= zycie ? Pomaranczowy : Szary) : null)
 			});
 			if (podp != null)
 			{
@@ -263,7 +263,7 @@ namespace TrenerUstawki
 			int dostepna = Aktualizacje.DostepnaWersja;
 			if (_ikonaAktualizacja != null)
 			{
-				_ikonaAktualizacja.Text = ((dostepna > 51) ? (J.T("Zaktualizuj teraz do wersji ", "Update now to version ") + dostepna + J.T(" (restart Trenera)", " (restarts Trener Ustawki)")) : (J.T("Sprawdź aktualizacje (wersja ", "Check for updates (version ") + 51 + ")"));
+				_ikonaAktualizacja.Text = dostepna > 51 ? J.T("Zaktualizuj teraz do wersji ", "Update now to version ") + dostepna + J.T(" (restart Trenera)", " (restarts Trener Ustawki)") : J.T("Sprawdź aktualizacje (wersja ", "Check for updates (version ") + 51 + ")";
 			}
 			if (dostepna > 51 && dostepna != _powiadomionoOWersji && _ikona != null)
 			{
@@ -301,7 +301,7 @@ namespace TrenerUstawki
 		/// <summary>
 		/// Joins tribe codes into a comma-separated list of display names through Nazwa.
 		/// </summary>
-		private static string Plemiona(IEnumerable<string> p) => string.Join(", ", p.Select((string x) => Nazwa(x)).ToArray());
+		private static string Plemiona(IEnumerable<string> p) => string.Join(", ", p.Select(x => Nazwa(x)).ToArray());
 
 		/// <summary>
 		/// Fills linie with the hero pick panel. The cache key joins the option values, whether
@@ -310,7 +310,7 @@ namespace TrenerUstawki
 		/// </summary>
 		private void RysujWyborBohatera(StanGry s, List<Tuple<string, System.Windows.Media.Brush, bool>> linie)
 		{
-			var klucz = string.Join("|", s.OpcjeBohatera.Select((KeyValuePair<string, string> o) => o.Value).ToArray()) + "|" + Bohaterowie.MamDane + "|" + s.Duo;
+			var klucz = string.Join("|", s.OpcjeBohatera.Select(o => o.Value).ToArray()) + "|" + Bohaterowie.MamDane + "|" + s.Duo;
 			if (klucz == _kluczOpcji && _liniePanelu != null)
 			{
 				linie.AddRange(_liniePanelu);
@@ -330,53 +330,53 @@ namespace TrenerUstawki
 			}
 			// Sorts heroes by average place, best first. Heroes without stats get 99 and sink to
 			// the end.
-			var ran = s.OpcjeBohatera.Select((KeyValuePair<string, string> o) => new { Nazwa = o.Key, Stat = Bohaterowie.Znajdz(o.Value) }).OrderBy(o => o.Stat == null ? 99.0 : o.Stat.SrednieMiejsce).ToList();
+			var ranking = s.OpcjeBohatera.Select(o => new { Nazwa = o.Key, Stat = Bohaterowie.Znajdz(o.Value) }).OrderBy(o => o.Stat == null ? 99.0 : o.Stat.SrednieMiejsce).ToList();
 			if (!Bohaterowie.MamDane)
 			{
 				cache.Add(L(J.T("Pobieram statystyki bohaterów... (potrzebny internet)", "Downloading hero statistics... (internet needed)"), Szary, false));
 			}
 			int miejsce = 0;
-			foreach (var o2 in ran)
+			foreach (var bohater in ranking)
 			{
 				miejsce++;
 				cache.Add(L("", Bialy, false));
-				if (o2.Stat == null)
+				if (bohater.Stat == null)
 				{
-					cache.Add(L(miejsce + ". " + o2.Nazwa + J.T("  -  brak danych", "  -  no data"), Bialy, true));
+					cache.Add(L(miejsce + ". " + bohater.Nazwa + J.T("  -  brak danych", "  -  no data"), Bialy, true));
 				}
 				else
 				{
 					// The first-ranked hero is green. Others are white when their average place is
 					// at most 4.2 (2.3 in duo) and orange above that. For example, 4.5 in solo is
 					// orange.
-					var srednie = (miejsce == 1) ? Zielony : ((o2.Stat.SrednieMiejsce <= (s.Duo ? 2.3 : 4.2)) ? Bialy : Pomaranczowy);
-					cache.Add(L(miejsce + ". " + o2.Nazwa + J.T("  -  śr. miejsce ", "  -  avg. place ") + o2.Stat.SrednieMiejsce.ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")), srednie, true));
+					var kolor = miejsce == 1 ? Zielony : (bohater.Stat.SrednieMiejsce <= (s.Duo ? 2.3 : 4.2) ? Bialy : Pomaranczowy);
+					cache.Add(L(miejsce + ". " + bohater.Nazwa + J.T("  -  śr. miejsce ", "  -  avg. place ") + bohater.Stat.SrednieMiejsce.ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")), kolor, true));
 					// Takes up to three tribes with negative values, most negative first.
-					var z = o2.Stat.WplywPlemion.Where((KeyValuePair<string, double> k) => k.Value < 0.0).OrderBy((KeyValuePair<string, double> k) => k.Value).Take(3).Select((KeyValuePair<string, double> k) => k.Key)
+					var najlepsze = bohater.Stat.WplywPlemion.Where(k => k.Value < 0.0).OrderBy(k => k.Value).Take(3).Select(k => k.Key)
 						.ToList();
 					// Takes up to two tribes with values of at least 0.03, highest first. Values
 					// from 0 up to 0.03 appear in neither list.
-					var s2 = o2.Stat.WplywPlemion.Where((KeyValuePair<string, double> k) => k.Value >= 0.03).OrderByDescending((KeyValuePair<string, double> k) => k.Value).Take(2).Select((KeyValuePair<string, double> k) => k.Key)
+					var slabsze = bohater.Stat.WplywPlemion.Where(k => k.Value >= 0.03).OrderByDescending(k => k.Value).Take(2).Select(k => k.Key)
 						.ToList();
-					if (z.Count > 0)
+					if (najlepsze.Count > 0)
 					{
-						cache.Add(L(J.T("    najlepiej z: ", "    best with: ") + Plemiona(z), Bialy, false));
+						cache.Add(L(J.T("    najlepiej z: ", "    best with: ") + Plemiona(najlepsze), Bialy, false));
 					}
-					if (s2.Count > 0)
+					if (slabsze.Count > 0)
 					{
-						cache.Add(L(J.T("    słabiej z: ", "    weaker with: ") + Plemiona(s2), Szary, false));
+						cache.Add(L(J.T("    słabiej z: ", "    weaker with: ") + Plemiona(slabsze), Szary, false));
 					}
 				}
 				// Your own games are matched by the option's key name, not by the value used for
 				// the stats lookup.
-				List<WpisHistorii> m = historia.Where((WpisHistorii h) => h.Bohater == o2.Nazwa).ToList();
-				if (m.Count > 0)
+				List<WpisHistorii> mojeGry = historia.Where(h => h.Bohater == bohater.Nazwa).ToList();
+				if (mojeGry.Count > 0)
 				{
-					cache.Add(L(J.T("    Twoje gry: ", "    Your games: ") + m.Count + J.T(", śr. miejsce ", ", avg. place ") + m.Average((WpisHistorii h) => h.Miejsce).ToString("0.0", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")), Niebieski, false));
+					cache.Add(L(J.T("    Twoje gry: ", "    Your games: ") + mojeGry.Count + J.T(", śr. miejsce ", ", avg. place ") + mojeGry.Average(h => h.Miejsce).ToString("0.0", System.Globalization.CultureInfo.GetCultureInfo("pl-PL")), Niebieski, false));
 				}
 			}
 			cache.Add(L("", Bialy, false));
-			cache.Add(L(J.T("Porównaj plemiona z banerem gry. Dane: Firestone", "Compare tribes with the game banner. Data: Firestone") + (s.Duo ? " (duo)" : "") + J.T(", ostatni patch", ", last patch") + ((Bohaterowie.Aktualnosc != null) ? (" (" + Bohaterowie.Aktualnosc + ")") : "") + ".", Szary, false));
+			cache.Add(L(J.T("Porównaj plemiona z banerem gry. Dane: Firestone", "Compare tribes with the game banner. Data: Firestone") + (s.Duo ? " (duo)" : "") + J.T(", ostatni patch", ", last patch") + (Bohaterowie.Aktualnosc != null ? " (" + Bohaterowie.Aktualnosc + ")" : "") + ".", Szary, false));
 			_kluczOpcji = klucz;
 			_liniePanelu = cache;
 			linie.AddRange(cache);
@@ -411,7 +411,7 @@ namespace TrenerUstawki
 			return 6;
 		}
 
-		private static string Stronnicy(int n) => (n == 1) ? (J.T("1 stronnika", "1 minion")) : (n + J.T(" stronników", " minions"));
+		private static string Stronnicy(int n) => n == 1 ? J.T("1 stronnika", "1 minion") : n + J.T(" stronników", " minions");
 
 		/// <summary>
 		/// Builds the leveling advice and picks its colour through kolor. Checks run in order: max
@@ -425,19 +425,19 @@ namespace TrenerUstawki
 			int plan = PlanNaKoniecTury(s.Tura);
 			string bazaPlanu = J.T("Plan: poziom ", "Plan: tier ") + plan + J.T(" do końca tej tury.", " by the end of this turn.");
 			string reszta = null;
-			bool staniePodniesc = false;
+			bool stacNaUlepszenie = false;
 			// The leftover gold is worked out only outside combat, with a known cost and gold,
 			// below tier 6. Example: 7 gold, cost 4 leaves 3; with a minion cost of 3 that is "= 1
 			// minion".
 			if (!s.Walka && s.KosztUlepszenia >= 0 && s.Zloto >= 0 && poziom < 6)
 			{
-				int gold = s.KosztUlepszenia;
-				if (s.Zloto >= gold)
+				int koszt = s.KosztUlepszenia;
+				if (s.Zloto >= koszt)
 				{
-					staniePodniesc = true;
-					int reszta2 = s.Zloto - gold;
-					int buy = reszta2 / _notatki.KosztStronnika;
-					reszta = J.T("Po ulepszeniu zostanie ", "After upgrading you keep ") + reszta2 + " zł" + ((buy > 0) ? (" = " + Stronnicy(buy) + ".") : J.T(" (bez zakupów).", " (no buys)."));
+					stacNaUlepszenie = true;
+					int zostanieZlota = s.Zloto - koszt;
+					int ileStronnikow = zostanieZlota / _notatki.KosztStronnika;
+					reszta = J.T("Po ulepszeniu zostanie ", "After upgrading you keep ") + zostanieZlota + " zł" + (ileStronnikow > 0 ? " = " + Stronnicy(ileStronnikow) + "." : J.T(" (bez zakupów).", " (no buys)."));
 				}
 			}
 			if (poziom >= 6)
@@ -472,8 +472,8 @@ namespace TrenerUstawki
 				kolor = Pomaranczowy;
 				int zal = plan - poziom;
 				// Example: plan 4 and tier 2 give zal 2, which reads "2 tiers behind plan".
-				tekst = bazaPlanu + J.T("\nJesteś ", "\nYou are ") + zal + ((zal == 1) ? J.T(" poziom", " tier") : J.T(" poziomy", " tiers")) + J.T(" za planem", " behind plan");
-				tekst += (staniePodniesc ? J.T(" – stać cię na ulepszenie, podnieś w tej turze.", " – you can afford it, level up this turn.") : J.T(" – rozważ podniesienie w tej turze.", " – consider leveling this turn."));
+				tekst = bazaPlanu + J.T("\nJesteś ", "\nYou are ") + zal + (zal == 1 ? J.T(" poziom", " tier") : J.T(" poziomy", " tiers")) + J.T(" za planem", " behind plan");
+				tekst += stacNaUlepszenie ? J.T(" – stać cię na ulepszenie, podnieś w tej turze.", " – you can afford it, level up this turn.") : J.T(" – rozważ podniesienie w tej turze.", " – consider leveling this turn.");
 				if (s.ZnamZycie && s.Zycie < wysoki)
 				{
 					tekst += J.T("\nŻycia średnio: podnoś, jeśli plansza wygrywa walki.", "\nMedium health: level up if your board wins fights.");
@@ -583,8 +583,7 @@ namespace TrenerUstawki
 						Aktualizacje.Sprawdz(true);
 					}
 				};
-				bool logi = LogiHearthstone.Wlacz();
-				if (logi)
+				if (LogiHearthstone.Wlacz())
 				{
 					_ikona.ShowBalloonTip(8000, "Trener Ustawki", J.T("Włączyłem zapis logu gry w Hearthstone. Jeśli gra jest włączona, uruchom ją ponownie.", "I enabled Hearthstone game logging. If the game is running, restart it."), System.Windows.Forms.ToolTipIcon.Info);
 				}

@@ -159,11 +159,11 @@ namespace TrenerUstawki
                 {
                     // Only the third field of Pliki.Pozycja is read here, as the extra panel
                     // scale.
-                    var cz0 = File.ReadAllText(Pliki.Pozycja).Split(';');
-                    double dx0;
-                    if (cz0.Length >= 3 && double.TryParse(cz0[2], NumberStyles.Float, CultureInfo.InvariantCulture, out dx0))
+                    var czPozycji = File.ReadAllText(Pliki.Pozycja).Split(';');
+                    double skalaPozycji;
+                    if (czPozycji.Length >= 3 && double.TryParse(czPozycji[2], NumberStyles.Float, CultureInfo.InvariantCulture, out skalaPozycji))
                     {
-                        _dodatkowaSkala = dx0;
+                        _dodatkowaSkala = skalaPozycji;
                     }
                 }
 
@@ -296,7 +296,7 @@ namespace TrenerUstawki
 
             // Max(1, …) keeps the division valid when the deck is empty. For example, 2 copies
             // left of 20 cards gives round(10.0) = 10, shown as "×2  10%", and 1 of 30 gives 3%.
-            int puli = Math.Max(1, s.WTalii);
+            int pula = Math.Max(1, s.WTalii);
             foreach (var kk in s.Talia)
             {
                 string prawy;
@@ -312,7 +312,7 @@ namespace TrenerUstawki
                 }
                 else
                 {
-                    int pct = (int)Math.Round(100.0 * kk.Zostalo / puli);
+                    int pct = (int)Math.Round(100.0 * kk.Zostalo / pula);
                     prawy = (kk.Zostalo > 1 ? "×" + kk.Zostalo + "  " : "") + pct + "%";
                 }
                 // A card is dimmed only when the list is known, no copies remain and it was not
@@ -437,7 +437,7 @@ namespace TrenerUstawki
             var koszty = s.MojaRekaStart.Select(k => { var b = BazaKart.PoId(k.Id); return b == null ? 99 : b.Koszt; }).ToList();
             // True when any opening card costs 2 or less; it decides whether a 3-cost card is kept
             // when going first.
-            bool jestJedynka = koszty.Any(c => c <= 2);
+            bool jestTaniaKarta = koszty.Any(c => c <= 2);
 
             var uzyte = new HashSet<string>();
             bool jestMoje = false;
@@ -446,7 +446,7 @@ namespace TrenerUstawki
                 var kk = s.MojaRekaStart[i];
                 int koszt = koszty[i];
 
-                var f5 = mojeStarty.Where(g => g.Start.Contains(kk.Id)).ToList();
+                var gryZKarta = mojeStarty.Where(g => g.Start.Contains(kk.Id)).ToList();
 
                 bool zostaw; string powod;
                 // The second argument is true when the player is not first, that is, on the coin.
@@ -459,13 +459,13 @@ namespace TrenerUstawki
                     powod = (rada.Wplyw >= 0 ? "+" : "−") + Math.Abs(Math.Round(rada.Wplyw * 100, 1)).ToString("0.0") +
                         J.T(" pkt % wygranych, gdy jest na ręce · gracze zostawiają ", " pts winrate when in hand · players keep ") + Math.Round(rada.Zostawiane * 100) + "%";
                 }
-                else if (f5.Count >= 6)
+                else if (gryZKarta.Count >= 6)
                 {
                     jestMoje = true;
-                    double wygrane = (double)f5.Count(g => g.Wynik == "W") / f5.Count;
+                    double wygrane = (double)gryZKarta.Count(g => g.Wynik == "W") / gryZKarta.Count;
                     zostaw = wygrane >= poziom;
                     powod = J.T("Twoje gry: ", "Your games: ") + Math.Round(wygrane * 100) +
-                        J.T("% wygranych z nią na starcie (", "% wins with it in opening hand (") + f5.Count + J.T(" gier)", " games)");
+                        J.T("% wygranych z nią na starcie (", "% wins with it in opening hand (") + gryZKarta.Count + J.T(" gier)", " games)");
                 }
                 else if (koszt <= 1)
                 {
@@ -479,7 +479,7 @@ namespace TrenerUstawki
                 {
                     // A 3-cost card is always kept on the coin; going first it is kept only next
                     // to a card costing 2 or less.
-                    zostaw = !s.Pierwszy || jestJedynka;
+                    zostaw = !s.Pierwszy || jestTaniaKarta;
                     powod = zostaw
                         ? (s.Pierwszy ? J.T("masz już tańszą kartę na start", "you already have a cheaper play") : J.T("z monetą zagrasz ją w 2. turze", "with the Coin it's a turn-2 play"))
                         : J.T("najpierw szukaj kart za 1–2", "look for 1–2 cost cards first");

@@ -23,7 +23,7 @@ namespace TrenerUstawki
         public const string NazwaSygnalu = "TrenerUstawki_pokaz_menu";
 
         private const double TempoX = 1652, TempoY = 216;
-        // znak rozdzielający klucz od dodatkowej informacji w bazie logu (normalny tekst go nie zawiera)
+        // znak na początku wiersza tabeli poziomu (normalny tekst go nie zawiera)
         private const string ZnakStat = "\u0001";
 
         /// <summary>
@@ -222,8 +222,8 @@ namespace TrenerUstawki
                             NaszeZycie = m.NaszeZycie, IchZycie = m.IchZycie, LimitObrazen = m.LimitObrazen,
                             Ich = m.Ich, Nasi = m.Nasi.Select(x => x.Kopia()).ToList() };
                         // Each offer is tried as a copy appended at the last position.
-                        var k2 = o.Kopia(); k2.Pozycja = m2.Nasi.Count + 1;
-                        m2.Nasi.Add(k2);
+                        var kopiaOferty = o.Kopia(); kopiaOferty.Pozycja = m2.Nasi.Count + 1;
+                        m2.Nasi.Add(kopiaOferty);
                         // The gain is keyed by shop position; for example, baseline 0.40 and 0.52
                         // with the offer gives 0.12.
                         zyski[o.Pozycja] = Symulator.Licz(m2, 600)[0] - baza;

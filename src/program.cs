@@ -37,19 +37,19 @@ public partial class OknoTrenera : Window
         {
             List<Tuple<string, bool>> plemiona = s.PlemionaWGrze.Select(p =>
             {
-                int[] l = null;
+                int[] wzmocnienie = null;
                 // A tribe counts as buffed when its Wzmocnienia entry has a positive first or
                 // second value. For example, {1,0} gives the label "Name  +1/+0" and a green
                 // badge.
-                bool wzm = s.Wzmocnienia != null && s.Wzmocnienia.TryGetValue(p, out l) && (l[0] > 0 || l[1] > 0);
+                bool wzm = s.Wzmocnienia != null && s.Wzmocnienia.TryGetValue(p, out wzmocnienie) && (wzmocnienie[0] > 0 || wzmocnienie[1] > 0);
                 string n = Nazwa(p);
-                if (wzm) n = n + "  +" + l[0] + "/+" + l[1];
+                if (wzm) n = n + "  +" + wzmocnienie[0] + "/+" + wzmocnienie[1];
                 return Tuple.Create(n, wzm);
             }).ToList();
             w.Add(new Wiersz(J.T("PLEMIONA W GRZE", "TRIBES IN GAME"), Zloty, true));
             w.Add(new Wiersz("T|" + string.Join(",", plemiona.Select(x => x.Item1).ToArray()), Bialy, false)
             {
-                Element = () => Styl.RzadPlakietek(plemiona.Select<Tuple<string, bool>, FrameworkElement>(x => Styl.Plakietka(x.Item1, x.Item2 ? Zielony : Bialy)).ToArray())
+                Element = () => Styl.RzadPlakietek(plemiona.Select(x => Styl.Plakietka(x.Item1, x.Item2 ? Zielony : Bialy)).ToArray())
             });
             if (plemiona.Any(x => x.Item2))
                 w.Add(new Wiersz(J.T("Zielone: karty plemienia w karczmie mają +atak/+zdrowie.", "Green: that tribe's tavern cards have +attack/+health."), Szary, false) { Rozmiar = 11 });
@@ -73,7 +73,7 @@ public partial class OknoTrenera : Window
             // badge colour would change.
             w.Add(new Wiersz("R|" + string.Join(",", el.Select(x => x.Item1 + x.Item2).ToArray()), Bialy, false)
             {
-                Element = () => Styl.RzadPlakietek(el.Select<Tuple<string, bool>, FrameworkElement>(x => Styl.Plakietka(x.Item1, x.Item2 ? Pomaranczowy : Niebieski)).ToArray())
+                Element = () => Styl.RzadPlakietek(el.Select(x => Styl.Plakietka(x.Item1, x.Item2 ? Pomaranczowy : Niebieski)).ToArray())
             });
             if (moje != null)
             {
@@ -163,10 +163,10 @@ public partial class OknoTrenera : Window
                     int poziom = Karty.Poziom(k.Id);
                     // Every flag the tile shows is also in the text, so the text changes whenever
                     // the tile would.
-                    Wiersz f = new Wiersz("K|" + k.Id + "|" + ma + "|" + wKarczmie + "|" + poziom + "|" + para, Bialy, false);
-                    f.Element = () => Kafelki.Karta(k.Id, k.Nazwa, poziom, ma, wKarczmie, kluczowa, para);
-                    f.KartaId = k.Id;
-                    w.Add(f);
+                    Wiersz wiersz = new Wiersz("K|" + k.Id + "|" + ma + "|" + wKarczmie + "|" + poziom + "|" + para, Bialy, false);
+                    wiersz.Element = () => Kafelki.Karta(k.Id, k.Nazwa, poziom, ma, wKarczmie, kluczowa, para);
+                    wiersz.KartaId = k.Id;
+                    w.Add(wiersz);
                 }
             }
             if (!string.IsNullOrEmpty(wybrany.KiedyWejsc))
@@ -194,19 +194,19 @@ public partial class OknoTrenera : Window
         DodajSprzedaz(w, _stan, null);
         w.Add(new Wiersz(J.T("Kliknij build, żeby go grać", "Click a build to play it")
             + (s.PlemionaWGrze.Count < 5 ? J.T(" (znane plemiona: ", " (known tribes: ") + s.PlemionaWGrze.Count + "/5)" : "") + ":", Szary, false) { Rozmiar = 12 });
-        foreach (Podpowiedz h in podpowiedzi.Take(6))
+        foreach (Podpowiedz podpowiedz in podpowiedzi.Take(6))
         {
-            Build b = h.Build;
+            Build b = podpowiedz.Build;
             string id = b.Id;
-            string opis = b.TrudnoscPl + J.T("  ·  masz ", "  ·  you have ") + h.Mam + "/" + h.Wszystkich + J.T(" kluczowych", " core")
-                + (h.Rywale > 0 ? J.T("  ·  zbiera też rywali: ", "  ·  also collected by: ") + h.Rywale : "");
+            string opis = b.TrudnoscPl + J.T("  ·  masz ", "  ·  you have ") + podpowiedz.Mam + "/" + podpowiedz.Wszystkich + J.T(" kluczowych", " core")
+                + (podpowiedz.Rywale > 0 ? J.T("  ·  zbiera też rywali: ", "  ·  also collected by: ") + podpowiedz.Rywale : "");
             // The text holds the whole description, so a change in owned or rival counts
             // rebuilds the tile.
-            Wiersz q = new Wiersz("L|" + id + "|" + opis, Bialy, false);
-            bool dobry = h.Mam >= 2;
-            q.Element = () => Kafelki.Build(b.Ocena, b.Nazwa, opis, dobry);
-            q.Klik = () => { _wybranyBuild = id; _graWyboru = _stan.StartGry; };
-            w.Add(q);
+            Wiersz wiersz = new Wiersz("L|" + id + "|" + opis, Bialy, false);
+            bool dobry = podpowiedz.Mam >= 2;
+            wiersz.Element = () => Kafelki.Build(b.Ocena, b.Nazwa, opis, dobry);
+            wiersz.Klik = () => { _wybranyBuild = id; _graWyboru = _stan.StartGry; };
+            w.Add(wiersz);
         }
         return w;
     }
@@ -219,10 +219,10 @@ public partial class OknoTrenera : Window
         if (runda == _rundaBitew) return;                       //to samo okienko co poprzednio
         // If the previous fight is still on screen, its start time, pre-fight snapshot and gold
         // are kept.
-        bool byl = WalkaNaEkranie();                            //stara runa jeszcze odgrywa – nie gub jej czasu
+        bool poprzedniaNaEkranie = WalkaNaEkranie();            //stara runa jeszcze odgrywa – nie gub jej czasu
         _rundaBitew = runda;
         // The pre-fight build view is kept only when the state was in placement and not finished.
-        if (!byl) { _bitwyOd = DateTime.Now; _stanPrzedWalka = (_stan != null && _stan.WUstawce && !_stan.Zakonczona) ? _stan : null;
+        if (!poprzedniaNaEkranie) { _bitwyOd = DateTime.Now; _stanPrzedWalka = (_stan != null && _stan.WUstawce && !_stan.Zakonczona) ? _stan : null;
                     _zlotoPrzyBitwie = nowy.Zloto; }                                //widok budowania sprzed bitwy
         // A battle missing either side gets a null result. SredniWynik leaves nulls out of the
         // average.
@@ -279,8 +279,7 @@ public partial class OknoTrenera : Window
         double[] sr = new double[6];
         for (int i = 0; i < 6; i++)
         {
-            int k = i;
-            sr[i] = wyniki.Average(r => r[k]);
+            sr[i] = wyniki.Average(r => r[i]);
         }
         return Kalibruj(sr);
     }
