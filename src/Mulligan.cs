@@ -684,7 +684,7 @@ namespace TrenerUstawki
     {
       try
       {
-        var odp = Serwer.Wyslij("/opinia", new Dictionary<string, object> { { "ocena", ocena }, { "tekst", (tekst ?? "").Trim() }, { "email", (email ?? "").Trim() }, { "wersja", 51 }, { "jezyk", J.EN ? "en" : "pl" }, { "gry", Historia.Wczytaj().Count }, { "pelna", Licencja.Aktywna ? "tak" : "nie" } }, 15000);
+        var odp = Serwer.Wyslij("/opinia", new Dictionary<string, object> { { "ocena", ocena }, { "tekst", (tekst ?? "").Trim() }, { "email", (email ?? "").Trim() }, { "wersja", Aktualizacje.Wersja }, { "jezyk", J.EN ? "en" : "pl" }, { "gry", Historia.Wczytaj().Count }, { "pelna", Licencja.Aktywna ? "tak" : "nie" } }, 15000);
         var ok = Serwer.Ok(odp);
         Pliki.Loguj("Opinia wyslana: " + (ok ? "ok" : Serwer.Powod(odp)));
         return ok;

@@ -364,12 +364,12 @@ namespace TrenerUstawki
                 string wersjaUruchomiona = System.IO.Path.Combine(Pliki.Folder, "wersja_uruchomiona.txt");
                 if (System.IO.File.Exists(ExeProgramu) && System.IO.File.Exists(wersjaUruchomiona))
                     int.TryParse(System.IO.File.ReadAllText(wersjaUruchomiona).Trim(), out uruchomiona);
-                // Byte comparison is needed only when the recorded value is exactly 51; any other
-                // value counts as the same installer.
-                bool tenSamInstalator = uruchomiona != 51 || TakieSame(ExeProgramu, TenPlik);
+                // Byte comparison is needed only when the recorded value equals Aktualizacje.Wersja;
+                // any other value counts as the same installer.
+                bool tenSamInstalator = uruchomiona != Aktualizacje.Wersja || TakieSame(ExeProgramu, TenPlik);
                 // Examples: recorded 52 launches the installed copy; 51 with identical bytes also
                 // launches it; 51 with different bytes, 50 or 0 go on to the install prompt.
-                if (System.IO.File.Exists(ExeProgramu) && uruchomiona >= 51 && tenSamInstalator)
+                if (System.IO.File.Exists(ExeProgramu) && uruchomiona >= Aktualizacje.Wersja && tenSamInstalator)
                 {
                     // Starts the installed exe with its own folder as working directory, and the
                     // caller should then end this copy.

@@ -52,7 +52,7 @@ namespace TrenerUstawki
             zamknij.MouseLeftButtonDown += (s, e) => { e.Handled = true; _menu.Close(); };
             panel.Children.Add(Styl.Tytul(
                 "Trener Ustawki",
-                J.T("wersja ", "Battlegrounds Coach · version ") + 51, zamknij));
+                J.T("wersja ", "Battlegrounds Coach · version ") + Aktualizacje.Wersja, zamknij));
 
             // The licence bar reads its state once here, so a purchase made while the menu is open
             // shows only after the next rebuild.

@@ -359,7 +359,7 @@ namespace TrenerUstawki
                 // The banner lists at most six "what's new" entries and points to the menu when
                 // there are more.
                 var wersja = new List<Tuple<string, Brush, bool>>();
-                wersja.Add(L(J.T("Zaktualizowano pomyślnie do wersji ", "Successfully updated to version ") + 51 + "!", Zielony, true));
+                wersja.Add(L(J.T("Zaktualizowano pomyślnie do wersji ", "Successfully updated to version ") + Aktualizacje.Wersja + "!", Zielony, true));
                 string[] nowe = Aktualizacje.CoNowego;
                 foreach (string n in nowe.Take(6)) wersja.Add(L("+ " + n, Zielony, false));
                 if (nowe.Length > 6) wersja.Add(L(J.T("…i więcej: menu Trenera (⚙) → „Co nowego”.", "…and more: Trener Ustawki menu (⚙) → “What's new”."), Szary, false));
@@ -368,7 +368,7 @@ namespace TrenerUstawki
             }
             // Inserting the blank line first and the notice second at index 0 puts the notice on
             // top, followed by the blank line and then any update banner.
-            if (Aktualizacje.DostepnaWersja > 51)
+            if (Aktualizacje.DostepnaWersja > Aktualizacje.Wersja)
             { linie.Insert(0, L("", Bialy, false)); linie.Insert(0, L(J.T("Nowa wersja Trenera (", "New Trener Ustawki version (") + Aktualizacje.DostepnaWersja + J.T(") zainstaluje się sama po tej grze. Albo teraz: menu Trenera (⚙) → „Aktualizacje”.", ") will install itself after this game. Or now: Trener Ustawki menu (⚙) → “Updates”."), Pomaranczowy, false)); }
             // The cache key covers only the texts and the scale. A change that affects only a
             // colour or the bold flag, with identical text, does not rebuild the view.

@@ -254,7 +254,7 @@ namespace TrenerUstawki
 
 		/// <summary>
 		/// Refreshes the tray menu item's text. It also shows a balloon once per newer version,
-		/// because _powiadomionoOWersji remembers the last version announced. The constant 51
+		/// because _powiadomionoOWersji remembers the last version announced. Aktualizacje.Wersja
 		/// serves both as the running version in the text and as the threshold for what counts as
 		/// newer.
 		/// </summary>
@@ -263,9 +263,9 @@ namespace TrenerUstawki
 			int dostepna = Aktualizacje.DostepnaWersja;
 			if (_ikonaAktualizacja != null)
 			{
-				_ikonaAktualizacja.Text = dostepna > 51 ? J.T("Zaktualizuj teraz do wersji ", "Update now to version ") + dostepna + J.T(" (restart Trenera)", " (restarts Trener Ustawki)") : J.T("Sprawdź aktualizacje (wersja ", "Check for updates (version ") + 51 + ")";
+				_ikonaAktualizacja.Text = dostepna > Aktualizacje.Wersja ? J.T("Zaktualizuj teraz do wersji ", "Update now to version ") + dostepna + J.T(" (restart Trenera)", " (restarts Trener Ustawki)") : J.T("Sprawdź aktualizacje (wersja ", "Check for updates (version ") + Aktualizacje.Wersja + ")";
 			}
-			if (dostepna > 51 && dostepna != _powiadomionoOWersji && _ikona != null)
+			if (dostepna > Aktualizacje.Wersja && dostepna != _powiadomionoOWersji && _ikona != null)
 			{
 				_powiadomionoOWersji = dostepna;
 				_ikona.ShowBalloonTip(10000, J.T("Nowa wersja Trenera Ustawki (", "New Trener Ustawki version (") + dostepna + ")", J.T("Kliknij tutaj, żeby zaktualizować teraz - Trener zrestartuje się za kilka sekund. ", "Click here to update now – Trener Ustawki will restart in a few seconds. ") + J.T("Możesz też poczekać: zainstaluje się sam po tej grze (w menu, w kolejce albo przy wyborze bohatera).", "Or wait: it installs itself after this game (in the menu, in queue or at hero pick)."), System.Windows.Forms.ToolTipIcon.Info);
@@ -576,9 +576,9 @@ namespace TrenerUstawki
 				};
 				_ikona.BalloonTipClicked += delegate
 				{
-					// Clicking the balloon starts an update only when a newer version than 51 is
+					// Clicking the balloon starts an update only when a newer version than this one is
 					// known, so other balloons ignore clicks.
-					if (Aktualizacje.DostepnaWersja > 51)
+					if (Aktualizacje.DostepnaWersja > Aktualizacje.Wersja)
 					{
 						Aktualizacje.Sprawdz(true);
 					}
@@ -596,7 +596,7 @@ namespace TrenerUstawki
 					{
 						zmiany = zmiany.Substring(0, 247) + "...";
 					}
-					_ikona.ShowBalloonTip(10000, J.T("Zaktualizowano pomyślnie do wersji ", "Successfully updated to version ") + 51, zmiany, System.Windows.Forms.ToolTipIcon.Info);
+					_ikona.ShowBalloonTip(10000, J.T("Zaktualizowano pomyślnie do wersji ", "Successfully updated to version ") + Aktualizacje.Wersja, zmiany, System.Windows.Forms.ToolTipIcon.Info);
 				}
 				else if (!_autostart)
 				{

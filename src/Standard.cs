@@ -65,7 +65,7 @@ namespace TrenerUstawki
                 try { string plikLogu = System.IO.Path.Combine(Pliki.Folder, "log.txt"); if (File.Exists(plikLogu)) { var linie = File.ReadAllLines(plikLogu, Encoding.UTF8); log = string.Join("\n", linie.Skip(Math.Max(0, linie.Length - 120))); } } catch (Exception) { }
                 // The error keeps its first 19000 characters, where the exception starts. The log
                 // keeps its last 39000, which are the newest entries.
-                Dictionary<string, object> dane = new Dictionary<string, object> { { "blad", blad.Length > 19000 ? blad.Substring(0, 19000) : blad }, { "log", log.Length > 39000 ? log.Substring(log.Length - 39000) : log }, { "wersja", 51 }, { "system", Environment.OSVersion.VersionString }, { "jezyk", J.EN ? "en" : "pl" } };
+                Dictionary<string, object> dane = new Dictionary<string, object> { { "blad", blad.Length > 19000 ? blad.Substring(0, 19000) : blad }, { "log", log.Length > 39000 ? log.Substring(log.Length - 39000) : log }, { "wersja", Aktualizacje.Wersja }, { "system", Environment.OSVersion.VersionString }, { "jezyk", J.EN ? "en" : "pl" } };
                 // Sending runs off the UI thread so the 15000 timeout cannot freeze the window.
                 // Exceptions are caught inside the thread because an unhandled one there would end
                 // the process.

@@ -392,7 +392,7 @@ namespace TrenerUstawki
     /// </summary>
     public static class Aktualizacje
     {
-        private const int Wersja = 51;
+        public const int Wersja = 51;
 
         public static int DostepnaWersja;
         /// <summary>Set by the window while a game runs; an automatic update waits for its end.</summary>
