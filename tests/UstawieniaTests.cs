@@ -66,8 +66,10 @@ namespace TrenerUstawki.Testy
             string wynik = null;
             var koniec = new ManualResetEvent(false);
             Aktualizacje.PoRecznymSprawdzeniu = t => { wynik = t; koniec.Set(); };
-            Aktualizacje.Sprawdz(true);
-            Assert.True(koniec.WaitOne(10000));
+            // The previous test's check clears its busy flag only after it answers, so ask again
+            // until a check runs.
+            for (int i = 0; i < 100 && !koniec.WaitOne(i == 0 ? 0 : 100); i++) Aktualizacje.Sprawdz(true);
+            Assert.True(koniec.WaitOne(0));
             return wynik;
         }
 
