@@ -344,10 +344,10 @@ namespace TrenerUstawki
 
         /// <summary>
         /// karczma: (slot, card id) of the tavern; nKupic: index in it of the best buy or -1;
-        /// szafa: target place of each of our minions in board order. Hides when nothing to mark.
+        /// celUstawienia: target place of each of our minions in board order. Hides when nothing to mark.
         /// </summary>
         public void Aktualizuj(List<KeyValuePair<int, string>> karczma, Build wybrany, Notatki notatki,
-            Func<string, bool> dlaPartnera, int[] szafa, int nKupic)
+            Func<string, bool> dlaPartnera, int[] celUstawienia, int nKupic)
         {
             var sklep = new List<string[]>();
             if (karczma != null)
@@ -365,10 +365,10 @@ namespace TrenerUstawki
                 }
             }
             Rect r;
-            bool cos = sklep.Any(z => z.Any(t => t != null)) || (szafa != null && szafa.Length > 0);
+            bool cos = sklep.Any(z => z.Any(t => t != null)) || (celUstawienia != null && celUstawienia.Length > 0);
             if (!cos || !OknoStrzalki.ObszarGry(this, out r) || r.Height < 200) { if (IsVisible) Hide(); return; }
             double skala = Math.Max(0.4, notatki != null ? notatki.Skala : 1);
-            string klucz = r + "|" + skala + "|" + string.Join(";", sklep.Select(z => string.Join(",", z))) + "|" + (szafa != null ? string.Join(",", szafa) : "");
+            string klucz = r + "|" + skala + "|" + string.Join(";", sklep.Select(z => string.Join(",", z))) + "|" + (celUstawienia != null ? string.Join(",", celUstawienia) : "");
             if (klucz != _klucz)
             {
                 _klucz = klucz;
@@ -383,9 +383,9 @@ namespace TrenerUstawki
                     if (sklep[i][2] != null) rzad.Children.Add(Znak(sklep[i][2], Styl.Niebieski, sk));
                     if (rzad.Children.Count > 0) Postaw(rzad, r.Width / 2 + (i - (sklep.Count - 1) / 2.0) * Odstep * h, YKarczmy * h);
                 }
-                if (szafa != null)
-                    for (int i = 0; i < szafa.Length; i++)
-                        Postaw(Znak(szafa[i].ToString(), Styl.Pomaranczowy, sk), r.Width / 2 + (i - (szafa.Length - 1) / 2.0) * Odstep * h, YPlanszy * h);
+                if (celUstawienia != null)
+                    for (int i = 0; i < celUstawienia.Length; i++)
+                        Postaw(Znak(celUstawienia[i].ToString(), Styl.Pomaranczowy, sk), r.Width / 2 + (i - (celUstawienia.Length - 1) / 2.0) * Odstep * h, YPlanszy * h);
             }
             if (!IsVisible) Show();
             Topmost = true;

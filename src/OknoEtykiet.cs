@@ -328,9 +328,9 @@ namespace TrenerUstawki
         {
             try
             {
-                string ta = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(TenPlik)).TrimEnd('\\');
-                string caly = System.IO.Path.GetFullPath(FolderProgramu).TrimEnd('\\');
-                return !string.Equals(ta, caly, StringComparison.OrdinalIgnoreCase);
+                string tenFolder = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(TenPlik)).TrimEnd('\\');
+                string folderInstalacji = System.IO.Path.GetFullPath(FolderProgramu).TrimEnd('\\');
+                return !string.Equals(tenFolder, folderInstalacji, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception) { return false; }
         }
