@@ -247,7 +247,7 @@ namespace TrenerUstawki
       var wszystkie = Archetypy(formatGry);
       if (wszystkie == null || talia == null || talia.Count == 0) return null;
       ArchetypStart najlepszy = null;
-      double score = 0;
+      double najlepszyWynik = 0;
       foreach (var a in wszystkie)
       {
         // A null klasa matches every archetype.
@@ -276,11 +276,11 @@ namespace TrenerUstawki
         // = 4000 the bonus is 0.02, so the total is 0.47.
         pasuje = pasuje / talia.Count + Math.Min(0.05, a.Gry / 200000.0);
         // Strict comparison: on equal scores the archetype met first is kept.
-        if (pasuje > score) { score = pasuje; najlepszy = a; }
+        if (pasuje > najlepszyWynik) { najlepszyWynik = pasuje; najlepszy = a; }
       }
       // Below 0.35 no archetype is trusted and null is returned, which is also the result when no
       // archetype scored above 0.
-      return score >= 0.35 ? najlepszy : null;
+      return najlepszyWynik >= 0.35 ? najlepszy : null;
     }
 
     /// <summary>

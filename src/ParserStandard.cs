@@ -573,7 +573,7 @@ namespace TrenerUstawki
             // The deck from the log wins; the manual code and name are used together only when the
             // log gave no code.
             if (kod == null && recznyKod != null) { kod = recznyKod; nazwa = recznaNazwa; }
-            var przez_kod = kod != null ? KodTalii.Dekoduj(kod) : null;
+            var zKodu = kod != null ? KodTalii.Dekoduj(kod) : null;
             // Original cards that left the deck, counted per card id; e.g. 2 copies with one drawn
             // gives w=1, so the entry shows Zostalo 1.
             var wykorzystane = moje.Where(x => x.Oryginalna && x.Karta.Length > 0 && T(x, "ZONE") != "DECK")
@@ -581,11 +581,11 @@ namespace TrenerUstawki
 
             // The full list needs both a decoded code and loaded card data; the decoded entries
             // are looked up by dbf key, each with its copy count.
-            if (przez_kod != null && BazaKart.MamDane)
+            if (zKodu != null && BazaKart.MamDane)
             {
                 s.ZnamTalie = true; s.NazwaTalii = nazwa; s.KodTalii = kod;
                 int nieznane = 0;
-                foreach (var kv in przez_kod)
+                foreach (var kv in zKodu)
                 {
                     var k = BazaKart.PoDbf(kv.Key);
                     // Copies whose dbf key is not in BazaKart are only counted here.
@@ -745,8 +745,8 @@ namespace TrenerUstawki
             var zaklecia = zagrane.Where(z => T(_e[z[0]], "CARDTYPE") == "SPELL").ToList();
             // Compares raw turns, so only plays in the current player turn count, hero powers
             // excluded.
-            int w_tej_turze = zagrane.Count(z => z[1] == tura && T(_e[z[0]], "CARDTYPE") != "HERO_POWER");
-            if (w_tej_turze > 0) wyniki.Add(J.T("Karty zagrane w tej turze: ", "Cards played this turn: ") + w_tej_turze);
+            int wTejTurze = zagrane.Count(z => z[1] == tura && T(_e[z[0]], "CARDTYPE") != "HERO_POWER");
+            if (wTejTurze > 0) wyniki.Add(J.T("Karty zagrane w tej turze: ", "Cards played this turn: ") + wTejTurze);
             if (zaklecia.Count > 0)
             {
                 // Spell schools are grouped and ordered by count, and spells with no matching
