@@ -135,10 +135,9 @@ public partial class OknoTrenera : Window
         if (!Buildy.MamDane) return w;
         if (wybrany != null)
         {
-            Build b0 = wybrany;
-            w.Add(new Wiersz("B|" + b0.Id, Bialy, false)
+            w.Add(new Wiersz("B|" + wybrany.Id, Bialy, false)
             {
-                Element = () => Kafelki.Build(b0.Ocena, b0.Nazwa, J.T("trudność: ", "difficulty: ") + b0.TrudnoscPl, true)
+                Element = () => Kafelki.Build(wybrany.Ocena, wybrany.Nazwa, J.T("trudność: ", "difficulty: ") + wybrany.TrudnoscPl, true)
             });
             foreach (string rola in new[] { "CORE", "ADDON" })
             {
@@ -219,7 +218,7 @@ public partial class OknoTrenera : Window
         if (runda == _rundaBitew) return;                       //to samo okienko co poprzednio
         // If the previous fight is still on screen, its start time, pre-fight snapshot and gold
         // are kept.
-        bool poprzedniaNaEkranie = WalkaNaEkranie();            //stara runa jeszcze odgrywa – nie gub jej czasu
+        bool poprzedniaNaEkranie = WalkaNaEkranie();            //stara runda jeszcze odgrywa – nie gub jej czasu
         _rundaBitew = runda;
         // The pre-fight build view is kept only when the state was in placement and not finished.
         if (!poprzedniaNaEkranie) { _bitwyOd = DateTime.Now; _stanPrzedWalka = (_stan != null && _stan.WUstawce && !_stan.Zakonczona) ? _stan : null;
