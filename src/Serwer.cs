@@ -102,7 +102,7 @@ namespace TrenerUstawki
         {
             try
             {
-                var odp = Serwer.Wyslij(sciezka, new Dictionary<string, object> { { "kod", kod }, { "wersja", Aktualizacje.Wersja } }, 15000);
+                var odp = Serwer.Wyslij(sciezka, new Dictionary<string, object> { { "kod", kod }, { "wersja", 51 } }, 15000);
                 bool ok = Serwer.Ok(odp);
                 Pliki.Loguj("Licencja " + sciezka + ": " + (ok ? "ok" : Serwer.Powod(odp)));
                 if (ok) { _aktywna = true; return null; }
