@@ -13,7 +13,7 @@ namespace TrenerUstawki.Testy
 
         static string Dane(string plik)
         {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(Wspolne.Bin); d != null; d = d.Parent)
                 if (File.Exists(Path.Combine(d.FullName, "dane", plik))) return Path.Combine(d.FullName, "dane", plik);
             throw new FileNotFoundException(plik);
         }

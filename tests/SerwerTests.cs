@@ -23,7 +23,7 @@ namespace TrenerUstawki.Testy
             {
                 var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
                 int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-                string d = AppDomain.CurrentDomain.BaseDirectory;
+                string d = Wspolne.Bin;
                 while (!File.Exists(Path.Combine(d, "stubs", "serwer.py"))) d = Path.GetDirectoryName(d.TrimEnd('/', '\\'));
                 var si = new ProcessStartInfo("python3", "\"" + Path.Combine(d, "stubs", "serwer.py") + "\" " + port) { UseShellExecute = false };
                 si.EnvironmentVariables["ODEBRANE"] = Odebrane;

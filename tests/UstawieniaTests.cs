@@ -77,7 +77,7 @@ namespace TrenerUstawki.Testy
         public void SprawdzenieAktualizacjiZeStandInu()
         {
             string stuby = null;
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null && stuby == null; d = d.Parent)
+            for (var d = new DirectoryInfo(Wspolne.Bin); d != null && stuby == null; d = d.Parent)
                 if (Directory.Exists(Path.Combine(d.FullName, "stubs", "dane"))) stuby = Path.Combine(d.FullName, "stubs", "dane");
             Assert.StartsWith("Masz najnowszą wersję (51)", Aktualizuj(new Uri(stuby).AbsoluteUri));
             Assert.Equal(51, Aktualizacje.DostepnaWersja);

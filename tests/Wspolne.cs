@@ -8,6 +8,9 @@ namespace TrenerUstawki.Testy
     /// <summary>Each test class works in its own empty program folder.</summary>
     public static class Wspolne
     {
+        /// <summary>The test build's folder (the runner runs without its own AppDomain).</summary>
+        public static readonly string Bin = Path.GetDirectoryName(typeof(Wspolne).Assembly.Location);
+
         public static string NowyFolder()
         {
             string f = Path.Combine(Path.GetTempPath(), "trener_" + Guid.NewGuid().ToString("N"));
@@ -18,7 +21,7 @@ namespace TrenerUstawki.Testy
         /// <summary>stubs/dane in the repository: the stand-in server's data.</summary>
         public static string Stuby()
         {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(Wspolne.Bin); d != null; d = d.Parent)
                 if (Directory.Exists(Path.Combine(d.FullName, "stubs", "dane"))) return Path.Combine(d.FullName, "stubs", "dane");
             throw new DirectoryNotFoundException("stubs/dane");
         }
