@@ -23,9 +23,8 @@ namespace TrenerUstawki.Testy
             {
                 var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
                 int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-                string d = Wspolne.Bin;
-                while (!File.Exists(Path.Combine(d, "stubs", "serwer.py"))) d = Path.GetDirectoryName(d.TrimEnd('/', '\\'));
-                var si = new ProcessStartInfo("python3", "\"" + Path.Combine(d, "stubs", "serwer.py") + "\" " + port) { UseShellExecute = false };
+                // serwer.py lies in stubs/, beside its data folder.
+                var si = new ProcessStartInfo("python3", "\"" + Path.Combine(Path.GetDirectoryName(Wspolne.Stuby()), "serwer.py") + "\" " + port) { UseShellExecute = false };
                 si.EnvironmentVariables["ODEBRANE"] = Odebrane;
                 _p = Process.Start(si);
                 Adres = "http://127.0.0.1:" + port;

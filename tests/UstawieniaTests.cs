@@ -76,10 +76,7 @@ namespace TrenerUstawki.Testy
         [Fact]
         public void SprawdzenieAktualizacjiZeStandInu()
         {
-            string stuby = null;
-            for (var d = new DirectoryInfo(Wspolne.Bin); d != null && stuby == null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "dane"))) stuby = Path.Combine(d.FullName, "stubs", "dane");
-            Assert.StartsWith("Masz najnowszą wersję (51)", Aktualizuj(new Uri(stuby).AbsoluteUri));
+            Assert.StartsWith("Masz najnowszą wersję (51)", Aktualizuj(new Uri(Wspolne.Stuby()).AbsoluteUri));
             Assert.Equal(51, Aktualizacje.DostepnaWersja);
             Assert.Equal(2, Aktualizacje.CoNowego.Length);
             string hz = Aktualizacje.HistoriaZmian();

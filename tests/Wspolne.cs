@@ -21,7 +21,7 @@ namespace TrenerUstawki.Testy
         /// <summary>stubs/dane in the repository: the stand-in server's data.</summary>
         public static string Stuby()
         {
-            for (var d = new DirectoryInfo(Wspolne.Bin); d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(Bin); d != null; d = d.Parent)
                 if (Directory.Exists(Path.Combine(d.FullName, "stubs", "dane"))) return Path.Combine(d.FullName, "stubs", "dane");
             throw new DirectoryNotFoundException("stubs/dane");
         }
